@@ -1,0 +1,29 @@
+namespace Resto.Front.Api.SzamlazzInvocePlugin.Migrations
+{
+    using System.CodeDom.Compiler;
+    using System.Data.Entity.Migrations;
+    using System.Data.Entity.Migrations.Infrastructure;
+    using System.Data.Entity.Migrations.Metadata;
+    using System.Resources;
+    
+    [GeneratedCode("EntityFramework.Migrations", "6.5.1")]
+    public sealed partial class InitialCreate : IMigrationMetadata
+    {
+        private readonly ResourceManager Resources = new ResourceManager(typeof(InitialCreate));
+
+        string IMigrationMetadata.Id
+        {
+            get { return "202609171144072_InitialCreate"; }
+        }
+        
+        string IMigrationMetadata.Source
+        {
+            get { return null; }
+        }
+        
+        string IMigrationMetadata.Target
+        {
+            get { return Resources.GetString("Target"); }
+        }
+    }
+}
