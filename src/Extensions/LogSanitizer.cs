@@ -94,7 +94,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Extensions
                 order.Status != Data.Orders.OrderStatus.Deleted;
         }
 
-        internal static bool IsOpenInFront(Guid orderId)
+        internal static bool IsOpenInFront(this Guid orderId)
         {
             return PluginContext.Operations.TryGetOrderById(orderId).IsOpen();
         }

@@ -444,7 +444,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
             if (!HasUnknownOutcome(document) || document.Kind == DocumentKind.Reverse)
                 return null;
 
-            var lookup = _sender.Find(document, withPdf: false);
+            var lookup = _sender.Find(document, byOrderNumber: false);
             switch (lookup.Result)
             {
                 // The service already holds the document: its answer is recorded instead of

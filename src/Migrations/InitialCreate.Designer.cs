@@ -3,7 +3,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Migrations
     using System.CodeDom.Compiler;
     using System.Data.Entity.Migrations;
     using System.Data.Entity.Migrations.Infrastructure;
-    using System.Data.Entity.Migrations.Metadata;
     using System.Resources;
     
     [GeneratedCode("EntityFramework.Migrations", "6.5.1")]

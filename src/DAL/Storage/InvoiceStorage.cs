@@ -266,7 +266,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             var record = Find(context, id);
 
             var status = InvoiceRecordMapping.Status(record);
-            if (status != DocumentStatus.New && status != DocumentStatus.Error)
+            if (status != DocumentStatus.Pending && status != DocumentStatus.Error)
                 throw new InvoiceStorageException($"Document {id} is {status}, it is not sent again");
 
             // With MaxAttempts 5, attempts one to five are allowed and a sixth is refused.
@@ -542,7 +542,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
         private static void MarkDuplicate(PluginDbContext context, InvoiceRecord record, InvoiceRecord original)
         {
             PluginContext.Log.DebugWarn(
-                $"Document {record.Id} got the number of document {original.Id}", new { record.InvoiceNumber, record.Kind, original.Kind });
+                $"Document {record.Id} got the number of document {original.Id}", new { record.InvoiceNumber, record.Kind, OriginalKind = original.Kind });
 
             record.DuplicateOfId = original.Id;
 
@@ -664,7 +664,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                 var documents = LoadOrder(context, orderId);
 
                 return documents
-                    .Where(d => (d.Kind == DocumentKind.Order || d.Kind == DocumentKind.Final) && d.IsIssued)
+                    .Where(d => (d.Kind == DocumentKind.Sale || d.Kind == DocumentKind.Final) && d.IsIssued)
                     .OrderByDescending(d => d.Id)
                     .FirstOrDefault(d => !d.IsCorrected || !RemainderCalculator.Remainder(d, documents).IsZero);
             });

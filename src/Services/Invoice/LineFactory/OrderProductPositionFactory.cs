@@ -2,6 +2,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
 {
     using System.Collections.Generic;
     using Data.Orders;
+    using Extensions;
     using ExternalOperations.DTO;
 
     /// <summary>

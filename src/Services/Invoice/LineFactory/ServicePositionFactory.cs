@@ -3,6 +3,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
     using System.Collections.Generic;
     using System.Linq;
     using Data.Orders;
+    using Extensions;
     using ExternalOperations.DTO;
 
     /// <summary>
