@@ -1,0 +1,17 @@
+namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
+{
+    using System.Collections.Generic;
+    using Resto.Front.Api.Data.Orders;
+    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
+    /// <summary>
+    /// Builds the invoice lines of a whole order.
+    /// </summary>
+    internal interface IInvoiceLinesFactory
+    {
+        /// <summary>
+        /// The lines of every item of the order, in the order of the items.
+        /// </summary>
+        IEnumerable<InvoiceLineData> GetPositionLines(IOrder order);
+    }
+}
