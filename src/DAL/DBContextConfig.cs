@@ -1,6 +1,7 @@
 namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL
 {
     using System.Data.Entity;
+    using System.Data.Entity.Infrastructure;
     using System.Data.Entity.SqlServerCompact;
     using System.Data.SqlServerCe;
 
@@ -14,6 +15,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL
         {
             SetProviderServices("System.Data.SqlServerCe.4.0", SqlCeProviderServices.Instance);
             SetProviderFactory("System.Data.SqlServerCe.4.0", new SqlCeProviderFactory());
+            SetDefaultConnectionFactory(new SqlCeConnectionFactory("System.Data.SqlServerCe.4.0"));
         }
     }
 }
