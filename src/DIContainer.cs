@@ -96,7 +96,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// Registers every service. Hosted services start in the order of registration, after
         /// those of AddSzamlazzInfrastructure.
         /// </summary>
-        private static void AddPluginServices(IServiceCollection services)
+        internal static void AddPluginServices(IServiceCollection services)
         {
             services.AddSzamlazzInfrastructure();
 
