@@ -99,12 +99,19 @@ namespace System.Data.Entity.SqlServerCompact
             int? commandTimeout,
             StoreItemCollection storeItemCollection)
         {
-            // The name is "sqlce_" and hex digits (SqlCeConnection), so it is safe to write into the statement.
-            RunOnServer($"CREATE DATABASE IF NOT EXISTS `{connection.Database}` CHARACTER SET utf8mb4", null);
+            // The name is "sqlce_" and hex digits (SqlCeConnection), so it is safe to write into the statements.
+            // A database left from a deleted .sdf file is dropped: a new file starts empty.
+            RunOnServer($"DROP DATABASE IF EXISTS `{connection.Database}`", null);
+            RunOnServer($"CREATE DATABASE `{connection.Database}` CHARACTER SET utf8mb4", null);
+            File.WriteAllBytes(connection.DataSource, new byte[0]);
         }
 
+        /// <summary>
+        /// As with SQL Server Compact, the database is there while its .sdf file is: the file marks the database
+        /// on the server.
+        /// </summary>
         private static bool DatabaseExists(DbConnection connection) =>
-            Convert.ToInt64(
+            File.Exists(connection.DataSource) && Convert.ToInt64(
                 RunOnServer(
                     "SELECT COUNT(*) FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name",
                     connection.Database)) > 0;
