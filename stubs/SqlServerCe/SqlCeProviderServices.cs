@@ -100,8 +100,10 @@ namespace System.Data.Entity.SqlServerCompact
             StoreItemCollection storeItemCollection)
         {
             // The name is "sqlce_" and hex digits (SqlCeConnection), so it is safe to write into the statements.
-            // A database left from a deleted .sdf file is dropped: a new file starts empty.
-            RunOnServer($"DROP DATABASE IF EXISTS `{connection.Database}`", null);
+            // A database left from a deleted .sdf file is dropped: a new file starts empty. (Only when it is there:
+            // the note a DROP of no database gives makes Connector/NET read SHOW WARNINGS, whose utf8mb3 it can't.)
+            if (SchemaExists(connection))
+                RunOnServer($"DROP DATABASE `{connection.Database}`", null);
             RunOnServer($"CREATE DATABASE `{connection.Database}` CHARACTER SET utf8mb4", null);
             File.WriteAllBytes(connection.DataSource, new byte[0]);
         }
@@ -111,7 +113,10 @@ namespace System.Data.Entity.SqlServerCompact
         /// on the server.
         /// </summary>
         private static bool DatabaseExists(DbConnection connection) =>
-            File.Exists(connection.DataSource) && Convert.ToInt64(
+            File.Exists(connection.DataSource) && SchemaExists(connection);
+
+        private static bool SchemaExists(DbConnection connection) =>
+            Convert.ToInt64(
                 RunOnServer(
                     "SELECT COUNT(*) FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name",
                     connection.Database)) > 0;
