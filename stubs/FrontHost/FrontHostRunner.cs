@@ -32,6 +32,8 @@
 //   culture terminal CULTURE [UICULTURE]    sets the terminal's cultures and raises CurrentCultureChanged(null, null)
 //   custom [KEY]                            prints the custom data (all of it, or under KEY)
 //   external N                              prints the external data of order N
+//   dispose                                 disposes the plugins but keeps their AppDomains, so that later events
+//                                           show what the plugins left registered
 //   stop                                    disposes the plugins, then unloads their AppDomains
 //
 // A cheque raises the BeforeDoCheque notification (for a registered order, so not for a return's new order), calls
@@ -205,6 +207,10 @@ namespace FrontHost
                 case "external":
                     Print(output, target.Name, target.Terminal.ExternalData(Order(args.Next("an order number").Text).Id));
                     break;
+                case "dispose":
+                    foreach (var t in Enumerable.Reverse(_terminals))
+                        Print(output, t.Name, t.Terminal.DisposePlugin());
+                    break;
                 case "stop":
                     Stop(output);
                     return output;
@@ -273,7 +279,9 @@ namespace FrontHost
                     throw new IOException($"Couldn't link {entry}.config to the plugin's config (errno {System.Runtime.InteropServices.Marshal.GetLastWin32Error()})");
             }
 
-            domain.ExecuteAssembly(entry, new[] { TerminalDomain.EntryArgument, Path.GetDirectoryName(typeof(TerminalDomain).Assembly.Location) });
+            // The folder FrontHost was built into (a test runner may run a shadow copy of it elsewhere).
+            var hostFolder = Path.GetDirectoryName(new Uri(typeof(TerminalDomain).Assembly.CodeBase).LocalPath);
+            domain.ExecuteAssembly(entry, new[] { TerminalDomain.EntryArgument, hostFolder });
             return (TerminalDomain)domain.GetData(TerminalDomain.EntryArgument);
         }
 

@@ -41,6 +41,7 @@ host events to it, printing what they print (popups, replies, refusals).
   culture [terminal] CULTURE [UICULTURE]   CurrentCultureChanged; prints a plugin thread's culture
   custom [KEY]                       prints the custom data
   external N                         prints the external data of order N
+  dispose                            disposes the plugins, keeping their AppDomains for the events after it
   stop                               disposes the plugins and unloads their AppDomains
 
 Exit code: 1 when the plugin did not start or an event failed, 2 for wrong arguments.";

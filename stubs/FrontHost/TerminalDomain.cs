@@ -246,14 +246,26 @@ namespace FrontHost
         {
             var (c, ui) = (CultureInfo.GetCultureInfo(culture), CultureInfo.GetCultureInfo(uiCulture));
             if (toTerminal)
-            {
                 Operations.HostTerminalSettings = new HostTerminalSettings { Culture = c, UICulture = ui };
-                _front.Notifications.RaiseCurrentCultureChanged(null, null);
-            }
-            else
+
+            // Raised on a thread of its own: under Mono a new thread takes the cultures its creator set, so the
+            // thread below must come from one whose cultures no handler set.
+            Exception failure = null;
+            var raising = new Thread(() =>
             {
-                _front.Notifications.RaiseCurrentCultureChanged(c, ui);
-            }
+                try
+                {
+                    _front.Notifications.RaiseCurrentCultureChanged(toTerminal ? null : c, toTerminal ? null : ui);
+                }
+                catch (Exception exception)
+                {
+                    failure = exception;
+                }
+            });
+            raising.Start();
+            raising.Join();
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
 
             var seen = "";
             var thread = new Thread(() => seen = $"{Name(CultureInfo.CurrentCulture)} / {Name(CultureInfo.CurrentUICulture)}");
@@ -300,12 +312,21 @@ namespace FrontHost
         }
 
         /// <summary>
+        /// Disposes the plugin, if not yet disposed; the front stays for the events after it.
+        /// </summary>
+        public string[] DisposePlugin()
+        {
+            var lines = _plugin == null ? new string[0] : Do(() => _plugin.Dispose());
+            _plugin = null;
+            return lines;
+        }
+
+        /// <summary>
         /// Disposes the plugin and closes the log file.
         /// </summary>
         public string[] Stop()
         {
-            var lines = _plugin == null ? new string[0] : Do(() => _plugin.Dispose());
-            _plugin = null;
+            var lines = DisposePlugin();
             if (_front != null)
                 _front.Log.Output = null;
             _log?.Dispose();
