@@ -2,6 +2,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
 {
     using System.Reactive.Disposables;
 
+    using Resto.Front.Api.Attributes;
     using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
     using Resto.Front.Api.SzamlazzInvocePlugin.Properties;
     using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
@@ -11,6 +12,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
     /// before the settings are read, then subscribes, which starts DIContainer; an invalid
     /// configuration stops the start with the PluginSettingsException listing every problem.
     /// </summary>
+    [PluginLicenseModuleId(SettingsService.ModuleId)]
     public sealed class SzamlazzInvoicePlugin : IFrontPlugin
     {
         private readonly CompositeDisposable _subscriptions = new CompositeDisposable();

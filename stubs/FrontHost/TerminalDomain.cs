@@ -12,6 +12,7 @@ namespace FrontHost
     using System.Threading;
 
     using Resto.Front.Api;
+    using Resto.Front.Api.Attributes;
     using Resto.Front.Api.Data.Device;
     using Resto.Front.Api.Data.Device.Results;
     using Resto.Front.Api.Data.Device.Tasks;
@@ -234,7 +235,9 @@ namespace FrontHost
         {
             var main = Operations.GetHostTerminalsGroup().MainTerminal
                        ?? throw new InvalidOperationException("the group has no main terminal");
-            var reply = Operations.CallExternalOperation(60, pluginName, operationName, Encoding.UTF8.GetBytes(json), main);
+            // A caller names the licence module of the plugin it calls, here the one the plugin class carries.
+            var moduleId = _plugin?.GetType().GetCustomAttribute<PluginLicenseModuleIdAttribute>()?.ModuleId ?? 0;
+            var reply = Operations.CallExternalOperation(moduleId, pluginName, operationName, Encoding.UTF8.GetBytes(json), main);
             output.Add("reply: " + (reply == null ? "(null)" : Encoding.UTF8.GetString(reply)));
         });
 

@@ -71,9 +71,11 @@ namespace Resto.Front.Api
 
         /// <summary>
         /// Runs the operation registered under the plugin and operation name on the terminal and
-        /// returns its answer.
+        /// returns its answer. <paramref name="licenseModuleId"/> is the licence module of the plugin
+        /// called (the one on its plugin class's PluginLicenseModuleId attribute); the stand-in checks
+        /// no licence.
         /// </summary>
-        byte[] CallExternalOperation(int timeoutSec, string pluginName, string operationName, byte[] data,
+        byte[] CallExternalOperation(int licenseModuleId, string pluginName, string operationName, byte[] data,
             ITerminal terminal);
 
         IDisposable AddButtonToPluginsMenu(string caption,

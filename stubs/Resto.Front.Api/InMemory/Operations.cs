@@ -152,13 +152,13 @@ namespace Resto.Front.Api.InMemory
             return Disposable.Create(() => _broker.UnregisterOperation(HostTerminalId, pluginName, operationName, target));
         }
 
-        public byte[] CallExternalOperation(int timeoutSec, string pluginName, string operationName, byte[] data,
+        public byte[] CallExternalOperation(int licenseModuleId, string pluginName, string operationName, byte[] data,
             ITerminal terminal)
         {
             if (terminal == null)
                 throw new ArgumentNullException(nameof(terminal));
 
-            return _broker.Call(HostTerminalId, terminal.Id, pluginName, operationName, data, timeoutSec);
+            return _broker.Call(HostTerminalId, terminal.Id, pluginName, operationName, data);
         }
     }
 }

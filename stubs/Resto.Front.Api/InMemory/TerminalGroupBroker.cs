@@ -75,10 +75,11 @@ namespace Resto.Front.Api.InMemory
         }
 
         /// <summary>
-        /// Runs the operation registered on the destination terminal and returns its answer.
+        /// Runs the operation registered on the destination terminal and returns its answer. The stand-in
+        /// waits for it without a time limit, and tells the callback a timeoutSec of 0.
         /// </summary>
         public byte[] Call(Guid callerTerminalId, Guid destinationTerminalId, string pluginName, string operationName,
-            byte[] data, int timeoutSec)
+            byte[] data)
         {
             ExternalOperationTarget target;
             lock (_lock)
@@ -91,7 +92,7 @@ namespace Resto.Front.Api.InMemory
             }
 
             // Outside the lock: the operation may call other operations.
-            return target.Invoke(data, operationName, timeoutSec, callerTerminalId);
+            return target.Invoke(data, operationName, 0, callerTerminalId);
         }
 
         /// <summary>
