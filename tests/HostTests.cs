@@ -68,7 +68,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
             Assert.Equal(new[] { "[main] plugin thread culture de-DE / en-US" }, run.Run("culture fr-FR"));
         }
 
-        /// <summary>Job 2.</summary>
+        /// <summary>Job 2, and the status window's button of job 9.</summary>
         [Fact]
         public void Payment_screen_button_shows_whether_the_order_has_details()
         {
@@ -83,6 +83,12 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
             Assert.Equal(new[] { Button(true) }, run.Run("screen 1"));
             Assert.Equal(new[] { Button(false) }, run.Run("screen 2"));
             Assert.Equal(new[] { Button(true) }, run.Run("screen 1"));
+
+            // Mono has no WPF: a window that can't open ends in the plugin's popup, and the host goes on.
+            Assert.Equal($"[main] popup ERROR {Language.InvoiceDataWindowFailed}",
+                run.Run($"press order 1 \"{Language.InvoiceDataButtonCaption}\"").Last());
+            Assert.Equal($"[main] popup ERROR {Language.StatusWindowFailed}",
+                run.Run($"press menu \"{Language.StatusButtonCaption}\"").Last());
             run.Run($"data Szamlazz_{order}");
             Assert.Equal(new[] { Button(false) }, run.Run("screen 1"));
         }

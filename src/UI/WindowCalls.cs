@@ -86,16 +86,20 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
             {
                 try
                 {
-                    result = show();
+                    try
+                    {
+                        result = show();
+                    }
+                    finally
+                    {
+                        // The thread's dispatcher would otherwise outlive the window.
+                        Dispatcher.CurrentDispatcher.InvokeShutdown();
+                    }
                 }
                 catch (Exception ex)
                 {
+                    // WPF's own failures too, the dispatcher's included: none may end the thread.
                     error = ExceptionDispatchInfo.Capture(ex);
-                }
-                finally
-                {
-                    // The thread's dispatcher would otherwise outlive the window.
-                    Dispatcher.CurrentDispatcher.InvokeShutdown();
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
