@@ -147,7 +147,8 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
         }
 
         /// <summary>
-        /// The verdict of the registry; a valid taxpayer's data fills the fields left blank.
+        /// The verdict of the registry; a valid taxpayer's full tax number replaces the typed one, and its
+        /// data fills the fields left blank.
         /// </summary>
         private void ShowTaxpayer(QueryTaxpayerResponse taxpayer)
         {
@@ -171,7 +172,13 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
                 return;
             }
 
-            // What the cashier typed is kept.
+            // The registry's full tax number replaces the typed one; the other fields keep what the
+            // cashier typed.
+            if (taxpayer.TaxNumber != null)
+            {
+                txtTaxNumber.Text = taxpayer.TaxNumber;
+            }
+
             FillBlank(txtName, taxpayer.Name);
             FillBlank(txtCountry, taxpayer.CountryCode);
             FillBlank(txtZip, taxpayer.PostalCode);
