@@ -167,12 +167,14 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
             Assert.Equal((DocumentStatus.Cancelled, reversal.Document.Id), (reversed.Status, reversed.CancelledById));
         }
 
-        [Fact]
-        public void Retry_after_a_lost_answer_finds_the_invoice_at_the_Agent_instead_of_issuing_it_again()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Retry_after_an_unknown_outcome_looks_the_invoice_up_at_the_Agent_first(bool issued)
         {
-            // The Agent issues the invoice but its answer never reaches the plugin.
-            var proxy = Own(LosingProxy(Address(), _agent.Prefix));
-            _settings["Url"] = proxy.Prefixes.Single();
+            // Either the Agent issues the invoice but its answer never reaches the plugin, or the
+            // request never reaches the Agent.
+            _settings["Url"] = issued ? Own(LosingProxy(Address(), _agent.Prefix)).Prefixes.Single() : Address();
             var first = Operations.CreateInvoice(Sale(("Pizza", 2m, 2000m)));
             // Without an error code of the Agent the outcome is unknown (under Mono the dropped
             // connection reads as an empty answer).
@@ -182,9 +184,10 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
             _settings["Url"] = _agent.Prefix;
             var retry = Operations.RetryInvoice(new RetryInvoiceRequest { Id = first.Document.Id });
 
+            // Found, the invoice is recorded; not found (the Agent answers 7), it is sent again.
             var number = $"{_prefix}-{DateTime.Today.Year}-1";
-            Assert.True(retry.IsSuccess && retry.FoundByQuery, retry.ErrorMessage);
-            Assert.Equal((number, DocumentStatus.Success, 1), (retry.InvoiceNumber, retry.Document.Status, retry.Document.Attempts));
+            Assert.True(retry.IsSuccess && retry.FoundByQuery == issued, retry.ErrorMessage);
+            Assert.Equal((number, DocumentStatus.Success, issued ? 1 : 2), (retry.InvoiceNumber, retry.Document.Status, retry.Document.Attempts));
             // The order's latest document at the Agent is still the first one.
             var latest = Api.QueryDocument(Get<IRequestFactory>().CreateDocumentQuery(null, _orderNumber, null));
             Assert.Equal(number, latest.Body.Header.InvoiceNumber);

@@ -25,7 +25,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         [Theory]
         // Invoices: the body first, the headers fill what it leaves empty.
         [InlineData("invoice", "valasz:<sikeres>true</sikeres><szamlaszam>E-1</szamlaszam><pdf>JVBERi0=</pdf>", "szlahu_szamlaszam=E-1", null, AgentErrorKind.None, "E-1 %PDF-")]
-        [InlineData("invoice", "valasz:<sikeres>false</sikeres><hibakod>7</hibakod><hibauzenet>Hiányzó adat</hibauzenet>", "szlahu_error_code=3|szlahu_error=Rossz", 7, AgentErrorKind.InvalidRequest, "Hiányzó adat")]
+        [InlineData("invoice", "valasz:<sikeres>false</sikeres><hibakod>57</hibakod><hibauzenet>Hiányzó adat</hibauzenet>", "szlahu_error_code=3|szlahu_error=Rossz", 57, AgentErrorKind.InvalidRequest, "Hiányzó adat")]
         [InlineData("invoice", "valasz:<sikeres>false</sikeres><hibakod>x</hibakod><hibauzenet> </hibauzenet>", "szlahu_error_code=3|szlahu_error=Hib%C3%A1s+kulcs", 3, AgentErrorKind.Authorization, "Hibás kulcs")]
         [InlineData("invoice", null, "szlahu_szamlaszam=E-2|szlahu_bruttovegosszeg=1270", null, AgentErrorKind.None, "E-2")]
         [InlineData("invoice", "", "szlahu_szamlaszam=E-2|szlahu_error_code=6|szlahu_error=Van+m%C3%A1r", 6, AgentErrorKind.Duplicate, "Van már")]
@@ -33,9 +33,9 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         // Documents: the szamla tree, or a failed xmlszamlavalasz.
         [InlineData("document", "szamla:<alap><szamlaszam>E-3</szamlaszam><kelt>2024-03-05</kelt></alap>", "", null, AgentErrorKind.None, "E-3")]
         [InlineData("document", "szamla:<alap><szamlaszam> </szamlaszam></alap>", "", null, AgentErrorKind.Unknown, "Unexpected")]
-        [InlineData("document", "valasz:<sikeres>false</sikeres><hibakod>5</hibakod><hibauzenet>Nincs ilyen</hibauzenet>", "", 5, AgentErrorKind.NotFound, "Nincs ilyen")]
+        [InlineData("document", "valasz:<sikeres>false</sikeres><hibakod>7</hibakod><hibauzenet>Nincs ilyen</hibauzenet>", "", 7, AgentErrorKind.NotFound, "Nincs ilyen")]
         [InlineData("document", "valasz:<sikeres>true</sikeres><szamlaszam>E-3</szamlaszam>", "", null, AgentErrorKind.Unknown, "Unexpected")]
-        [InlineData("document", "html", "szlahu_error_code=8|szlahu_error=Karbantart%C3%A1s", 8, AgentErrorKind.Transient, "Karbantartás")]
+        [InlineData("document", "html", "szlahu_error_code=1|szlahu_error=Karbantart%C3%A1s", 1, AgentErrorKind.Transient, "Karbantartás")]
         // Taxpayers: success is funcCode OK, exactly.
         [InlineData("taxpayer", "<c:funcCode>OK</c:funcCode>", "", null, AgentErrorKind.None, "Teszt Kft.")]
         [InlineData("taxpayer", "<c:funcCode>ERROR</c:funcCode><c:errorCode>INVALID</c:errorCode><c:message>Hibás adószám</c:message>", "", null, AgentErrorKind.Unknown, "Hibás adószám")]
@@ -72,13 +72,13 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         }
 
         [Theory]
+        [InlineData(1, AgentErrorKind.Transient)]
         [InlineData(3, AgentErrorKind.Authorization)]
-        [InlineData(4, AgentErrorKind.Configuration)]
-        [InlineData(5, AgentErrorKind.NotFound)]
+        [InlineData(54, AgentErrorKind.Configuration)]
+        [InlineData(7, AgentErrorKind.NotFound)]
         [InlineData(6, AgentErrorKind.Duplicate)]
-        [InlineData(7, AgentErrorKind.InvalidRequest)]
-        [InlineData(8, AgentErrorKind.Transient)]
-        [InlineData(57, AgentErrorKind.Unknown)]
+        [InlineData(57, AgentErrorKind.InvalidRequest)]
+        [InlineData(5, AgentErrorKind.Unknown)]
         public void Agent_error_code_is_classified_per_its_table(int code, object kind)
         {
             Assert.Equal((AgentErrorKind)kind, new ErrorHandler().Classify(code));

@@ -5,10 +5,10 @@
 // Error codes it answers (szlahu_error_code / szlahu_error headers, and an unsuccessful answer XML where the
 // action answers XML):
 //   3  wrong or missing agent key
-//   5  document not found (query by number / order number / external id, storno of an unknown number,
+//   7  document not found (query by number / order number / external id, storno of an unknown number,
 //      pro forma deletion of an unknown document)
-//   6  repeated external id (szamlaKulsoAzon already issued)
-//   7  request rejected: XML unreadable or missing what the action needs
+//   6  repeated external id (szamlaKulsoAzon already issued; the Agent's documentation names no code for it)
+//   57 request rejected: XML unreadable or missing what the action needs
 // A body it cannot read at all (not multipart, no known action part) gets HTTP 400.
 namespace SzamlazzAgent
 {
@@ -174,7 +174,7 @@ namespace SzamlazzAgent
         private Answer Issue(XElement root)
         {
             if (!Is(root, "xmlszamla"))
-                return Error(7, "The request is not a readable xmlszamla", null);
+                return Error(57, "The request is not a readable xmlszamla", null);
             var settings = Child(root, "beallitasok");
             var form = Text(settings, "valaszVerzio") == "2" ? InvoiceAnswer : null;
             if (Text(settings, "szamlaagentkulcs") != _agentKey)
@@ -231,13 +231,13 @@ namespace SzamlazzAgent
                 (Flag: "dijbekero", Type: AgentDocument.ProFormaType, Related: null)
             }.Where(k => Text(header, k.Flag) == "true").ToList();
             if (kinds.Count > 1)
-                return Error(7, "More than one invoice kind in fejlec: " + string.Join(", ", kinds.Select(k => k.Flag)), form);
+                return Error(57, "More than one invoice kind in fejlec: " + string.Join(", ", kinds.Select(k => k.Flag)), form);
             document.Type = kinds.Count == 0 ? "SZ" : kinds[0].Type;
             if (kinds.Count == 1 && kinds[0].Related != null)
                 document.Related = document.Type == "HS" ? Need(header, kinds[0].Related) : Text(header, kinds[0].Related);
 
             if (missing.Count > 0)
-                return Error(7, "Missing from the invoice: " + string.Join(", ", missing), form);
+                return Error(57, "Missing from the invoice: " + string.Join(", ", missing), form);
             if (document.ExternalId != null && _documents.Any(d => d.ExternalId == document.ExternalId))
                 return Error(6, $"An invoice with external id {document.ExternalId} was already issued", form);
 
@@ -250,7 +250,7 @@ namespace SzamlazzAgent
         private Answer Reverse(XElement root)
         {
             if (!Is(root, "xmlszamlast"))
-                return Error(7, "The request is not a readable xmlszamlast", null);
+                return Error(57, "The request is not a readable xmlszamlast", null);
             var settings = Child(root, "beallitasok");
             var form = Text(settings, "valaszVerzio") == "2" ? InvoiceAnswer : null;
             if (Text(settings, "szamlaagentkulcs") != _agentKey)
@@ -259,10 +259,10 @@ namespace SzamlazzAgent
             var header = Child(root, "fejlec");
             var number = Text(header, "szamlaszam");
             if (number == null)
-                return Error(7, "Missing from the storno: fejlec/szamlaszam", form);
+                return Error(57, "Missing from the storno: fejlec/szamlaszam", form);
             var reversed = _documents.FirstOrDefault(d => d.Number == number);
             if (reversed == null)
-                return Error(5, $"No invoice with number {number}", form);
+                return Error(7, $"No invoice with number {number}", form);
             var externalId = Text(settings, "szamlaKulsoAzon");
             if (externalId != null && _documents.Any(d => d.ExternalId == externalId))
                 return Error(6, $"A document with external id {externalId} was already issued", form);
@@ -296,7 +296,7 @@ namespace SzamlazzAgent
         private Answer Query(XElement root)
         {
             if (!Is(root, "xmlszamlaxml"))
-                return Error(7, "The request is not a readable xmlszamlaxml", InvoiceAnswer);
+                return Error(57, "The request is not a readable xmlszamlaxml", InvoiceAnswer);
             if (Text(root, "szamlaagentkulcs") != _agentKey)
                 return Error(3, "Login failed: wrong agent key", InvoiceAnswer);
 
@@ -304,13 +304,13 @@ namespace SzamlazzAgent
             var order = Text(root, "rendelesSzam");
             var externalId = Text(root, "szamlaKulsoAzon");
             if (number == null && order == null && externalId == null)
-                return Error(7, "Give szamlaszam, rendelesSzam or szamlaKulsoAzon", InvoiceAnswer);
+                return Error(57, "Give szamlaszam, rendelesSzam or szamlaKulsoAzon", InvoiceAnswer);
             // by order number the latest document of the order answers
             var document = number != null ? _documents.FirstOrDefault(d => d.Number == number)
                 : order != null ? _documents.LastOrDefault(d => d.OrderNumber == order)
                 : _documents.FirstOrDefault(d => d.ExternalId == externalId);
             if (document == null)
-                return Error(5, $"No document with {(number != null ? "number " + number : order != null ? "order number " + order : "external id " + externalId)}", InvoiceAnswer);
+                return Error(7, $"No document with {(number != null ? "number " + number : order != null ? "order number " + order : "external id " + externalId)}", InvoiceAnswer);
 
             return new Answer
             {
@@ -324,12 +324,12 @@ namespace SzamlazzAgent
         private Answer Taxpayer(XElement root)
         {
             if (!Is(root, "xmltaxpayer"))
-                return Error(7, "The request is not a readable xmltaxpayer", null);
+                return Error(57, "The request is not a readable xmltaxpayer", null);
             if (Text(Child(root, "beallitasok"), "szamlaagentkulcs") != _agentKey)
                 return Error(3, "Login failed: wrong agent key", null);
             var registryNumber = Text(root, "torzsszam");
             if (registryNumber == null || !Regex.IsMatch(registryNumber, @"^[0-9]{8}\z"))
-                return Error(7, "torzsszam must be eight digits", null);
+                return Error(57, "torzsszam must be eight digits", null);
 
             XNamespace api = "http://schemas.nav.gov.hu/OSA/3.0/api";
             XNamespace common = "http://schemas.nav.gov.hu/NTCA/1.0/common";
@@ -367,18 +367,18 @@ namespace SzamlazzAgent
         private Answer DeleteProForma(XElement root)
         {
             if (!Is(root, "xmlszamladbkdel"))
-                return Error(7, "The request is not a readable xmlszamladbkdel", DeleteAnswer);
+                return Error(57, "The request is not a readable xmlszamladbkdel", DeleteAnswer);
             if (Text(Child(root, "beallitasok"), "szamlaagentkulcs") != _agentKey)
                 return Error(3, "Login failed: wrong agent key", DeleteAnswer);
             var header = Child(root, "fejlec");
             var number = Text(header, "szamlaszam");
             var order = Text(header, "rendelesszam");
             if (number == null && order == null)
-                return Error(7, "Give fejlec/szamlaszam or fejlec/rendelesszam", DeleteAnswer);
+                return Error(57, "Give fejlec/szamlaszam or fejlec/rendelesszam", DeleteAnswer);
             var deleted = _documents.RemoveAll(d => d.Type == AgentDocument.ProFormaType
                                                     && (number != null ? d.Number == number : d.OrderNumber == order));
             if (deleted == 0)
-                return Error(5, $"No pro forma invoice with {(number != null ? "number " + number : "order number " + order)}", DeleteAnswer);
+                return Error(7, $"No pro forma invoice with {(number != null ? "number " + number : "order number " + order)}", DeleteAnswer);
 
             XNamespace ns = "http://www.szamlazz.hu/" + DeleteAnswer;
             return new Answer

@@ -8,26 +8,31 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
     internal class ErrorHandler : IErrorHandler
     {
         /// <summary>
-        /// 3: wrong or missing agent key; 4: the account's settings refuse the request; 5: document
-        /// not found; 6: repeated external id; 7: unreadable or incomplete request; 8: temporary
-        /// failure. Any other code is Unknown.
+        /// The codes of the Agent's documentation: 1 maintenance; 3 login failed (a wrong key), 136
+        /// login refused by the account's subscription; 54 e-invoice not permitted, 55 its signature
+        /// failed; 7 the queried invoice number, order number or external id not found; 53 missing
+        /// XML, 57 unreadable XML. 6, a repeated external id (szamlaKulsoAzon), is not a documented
+        /// code: the documentation names none for it. Any other code is Unknown.
         /// </summary>
         public AgentErrorKind Classify(int agentErrorCode)
         {
             switch (agentErrorCode)
             {
+                case 1:
+                    return AgentErrorKind.Transient;
                 case 3:
+                case 136:
                     return AgentErrorKind.Authorization;
-                case 4:
+                case 54:
+                case 55:
                     return AgentErrorKind.Configuration;
-                case 5:
+                case 7:
                     return AgentErrorKind.NotFound;
                 case 6:
                     return AgentErrorKind.Duplicate;
-                case 7:
+                case 53:
+                case 57:
                     return AgentErrorKind.InvalidRequest;
-                case 8:
-                    return AgentErrorKind.Transient;
                 default:
                     return AgentErrorKind.Unknown;
             }
