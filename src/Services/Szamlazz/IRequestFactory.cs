@@ -1,10 +1,10 @@
+using System;
+
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System;
-
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.DTO;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
-
     /// <summary>
     /// Builds the Agent requests. A request that could not be valid throws ArgumentException.
     /// </summary>
@@ -15,9 +15,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 
         /// <summary>The reversal of the invoice with the number.</summary>
         ReverseInvoiceXml CreateReverse(string invoiceNumber, DateTime date, string externalId);
-
-        /// <summary>The deletion of a pro forma invoice, by exactly one of its number and its order number.</summary>
-        DeleteProFormaXml CreateProFormaDelete(string invoiceNumber, string orderNumber);
 
         /// <summary>The lookup of a Hungarian tax number.</summary>
         TaxpayerQueryXml CreateTaxpayerQuery(string taxNumber);

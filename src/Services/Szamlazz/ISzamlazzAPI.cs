@@ -1,8 +1,8 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.DTO;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
-
     /// <summary>
     /// The calls of the Számlázz.hu Agent. A call never throws for a failed or missing answer: the
     /// response tells what happened.
@@ -14,9 +14,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 
         /// <summary>Reverses (storno) an invoice.</summary>
         AgentResponse<InvoiceResponseXml> ReverseInvoice(ReverseInvoiceXml request);
-
-        /// <summary>Deletes a pro forma invoice.</summary>
-        AgentResponse<DeleteProFormaResponseXml> DeleteProFormaInvoice(DeleteProFormaXml request);
 
         /// <summary>Looks a taxpayer up by the tax number.</summary>
         AgentResponse<TaxpayerResponseXml> QueryTaxpayer(TaxpayerQueryXml request);
