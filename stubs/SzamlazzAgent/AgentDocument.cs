@@ -10,13 +10,11 @@ namespace SzamlazzAgent
     /// <summary>An issued document, kept in memory by the server.</summary>
     internal class AgentDocument
     {
-        /// <summary>The type of a pro forma invoice (the others: SZ sale, ES prepayment, VS final, HS corrective, SS storno).</summary>
-        public const string ProFormaType = "D";
-
         public long Id { get; set; }
         public string Number { get; set; }
         /// <summary>The prefix its number was counted in; a storno is counted in its invoice's.</summary>
         public string NumberPrefix { get; set; }
+        /// <summary>SZ sale, ES prepayment, VS final, HS corrective, SS storno.</summary>
         public string Type { get; set; }
         /// <summary>The reversed, corrected or prepayment invoice's number.</summary>
         public string Related { get; set; }

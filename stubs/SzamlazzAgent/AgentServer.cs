@@ -5,8 +5,7 @@
 // Error codes it answers (szlahu_error_code / szlahu_error headers, and an unsuccessful answer XML where the
 // action answers XML):
 //   3  wrong or missing agent key
-//   7  document not found (query by number / order number / external id, storno of an unknown number,
-//      pro forma deletion of an unknown document)
+//   7  document not found (query by number / order number / external id, storno of an unknown number)
 //   6  repeated external id (szamlaKulsoAzon already issued; the Agent's documentation names no code for it)
 //   57 request rejected: XML unreadable or missing what the action needs
 // A body it cannot read at all (not multipart, no known action part) gets HTTP 400.
@@ -27,13 +26,11 @@ namespace SzamlazzAgent
         private const string ReverseAction = "action-szamla_agent_st";
         private const string QueryAction = "action-szamla_agent_xml";
         private const string TaxpayerAction = "action-szamla_agent_taxpayer";
-        private const string DeleteProFormaAction = "action-szamla_agent_dijbekero_torlese";
         private const string SessionCookie = "JSESSIONID";
         private const string InvoiceAnswer = "xmlszamlavalasz";
-        private const string DeleteAnswer = "xmlszamladbkdelvalasz";
         private const string DefaultPrefix = "E";
 
-        private static readonly string[] Actions = {InvoiceAction, ReverseAction, QueryAction, TaxpayerAction, DeleteProFormaAction};
+        private static readonly string[] Actions = {InvoiceAction, ReverseAction, QueryAction, TaxpayerAction};
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
 
         private readonly HttpListener _listener = new HttpListener();
@@ -165,12 +162,11 @@ namespace SzamlazzAgent
                 case InvoiceAction: return Issue(root);
                 case ReverseAction: return Reverse(root);
                 case QueryAction: return Query(root);
-                case TaxpayerAction: return Taxpayer(root);
-                default: return DeleteProForma(root);
+                default: return Taxpayer(root);
             }
         }
 
-        /// <summary>xmlszamla: issues a sale, prepayment, final, corrective invoice or a pro forma.</summary>
+        /// <summary>xmlszamla: issues a sale, prepayment, final or corrective invoice.</summary>
         private Answer Issue(XElement root)
         {
             if (!Is(root, "xmlszamla"))
@@ -227,8 +223,7 @@ namespace SzamlazzAgent
             {
                 (Flag: "elolegszamla", Type: "ES", Related: (string)null),
                 (Flag: "vegszamla", Type: "VS", Related: "elolegSzamlaszam"),
-                (Flag: "helyesbitoszamla", Type: "HS", Related: "helyesbitettSzamlaszam"),
-                (Flag: "dijbekero", Type: AgentDocument.ProFormaType, Related: null)
+                (Flag: "helyesbitoszamla", Type: "HS", Related: "helyesbitettSzamlaszam")
             }.Where(k => Text(header, k.Flag) == "true").ToList();
             if (kinds.Count > 1)
                 return Error(57, "More than one invoice kind in fejlec: " + string.Join(", ", kinds.Select(k => k.Flag)), form);
@@ -241,8 +236,7 @@ namespace SzamlazzAgent
             if (document.ExternalId != null && _documents.Any(d => d.ExternalId == document.ExternalId))
                 return Error(6, $"An invoice with external id {document.ExternalId} was already issued", form);
 
-            var prefix = Text(header, "szamlaszamElotag") ?? DefaultPrefix;
-            Register(document, document.Type == AgentDocument.ProFormaType ? "D-" + prefix : prefix);
+            Register(document, Text(header, "szamlaszamElotag") ?? DefaultPrefix);
             return Issued(document, form, Text(settings, "szamlaLetoltes") == "true");
         }
 
@@ -361,32 +355,6 @@ namespace SzamlazzAgent
                                     new XElement(@base + "number", t[9])))))
                     : null);
             return new Answer {ContentType = "application/xml; charset=UTF-8", Body = Xml(answer), Log = $"taxpayer {registryNumber} valid: {known}"};
-        }
-
-        /// <summary>xmlszamladbkdel: deletes the pro forma documents of a number or of an order number.</summary>
-        private Answer DeleteProForma(XElement root)
-        {
-            if (!Is(root, "xmlszamladbkdel"))
-                return Error(57, "The request is not a readable xmlszamladbkdel", DeleteAnswer);
-            if (Text(Child(root, "beallitasok"), "szamlaagentkulcs") != _agentKey)
-                return Error(3, "Login failed: wrong agent key", DeleteAnswer);
-            var header = Child(root, "fejlec");
-            var number = Text(header, "szamlaszam");
-            var order = Text(header, "rendelesszam");
-            if (number == null && order == null)
-                return Error(57, "Give fejlec/szamlaszam or fejlec/rendelesszam", DeleteAnswer);
-            var deleted = _documents.RemoveAll(d => d.Type == AgentDocument.ProFormaType
-                                                    && (number != null ? d.Number == number : d.OrderNumber == order));
-            if (deleted == 0)
-                return Error(7, $"No pro forma invoice with {(number != null ? "number " + number : "order number " + order)}", DeleteAnswer);
-
-            XNamespace ns = "http://www.szamlazz.hu/" + DeleteAnswer;
-            return new Answer
-            {
-                ContentType = "application/xml; charset=UTF-8",
-                Body = Xml(new XElement(ns + DeleteAnswer, new XElement(ns + "sikeres", "true"))),
-                Log = $"deleted {deleted}"
-            };
         }
 
         /// <summary>Gives the document its id and its number, the next of its prefix and year.</summary>
