@@ -11,8 +11,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Attributes
     {
         public AllowedValuesAttribute(params string[] values)
         {
-            // A missing list allows nothing rather than failing the check with a null.
-            Values = values ?? Array.Empty<string>();
+            Values = values;
         }
 
         public string[] Values { get; }

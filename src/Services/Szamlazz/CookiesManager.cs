@@ -1,12 +1,9 @@
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Net;
-    using System.Net.Http;
-
-    using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
-
     /// <summary>
     /// The cookies of the Agent, kept in memory for the life of the plugin. The container applies
     /// the domain, path and expiry of each cookie.
@@ -21,9 +18,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 
         public void AddTo(HttpRequestMessage request)
         {
-            if (request?.RequestUri == null || !request.RequestUri.IsAbsoluteUri)
-                return;
-
             string header;
             lock (_lock)
                 header = _cookies.GetCookieHeader(request.RequestUri);
@@ -35,26 +29,13 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 
         public void UpdateFrom(HttpResponseMessage response)
         {
-            var uri = response?.RequestMessage?.RequestUri;
-            if (uri == null || !uri.IsAbsoluteUri
-                || !response.Headers.TryGetValues(SetCookieHeader, out IEnumerable<string> values))
+            if (!response.Headers.TryGetValues(SetCookieHeader, out IEnumerable<string> values))
                 return;
 
             lock (_lock)
             {
                 foreach (var value in values)
-                {
-                    try
-                    {
-                        _cookies.SetCookies(uri, value);
-                    }
-                    catch (CookieException e)
-                    {
-                        // The Agent has already answered: a cookie it set badly is only logged,
-                        // so the answer is still read.
-                        PluginContext.Log.DebugWarn($"Agent cookie ignored: {e.Message}");
-                    }
-                }
+                    _cookies.SetCookies(response.RequestMessage.RequestUri, value);
             }
         }
     }
