@@ -1,26 +1,26 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Buttons;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceData;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceStatusBroadcasting;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.PaymentTypeManager;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Time;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.VatManager;
+using Resto.Front.Api.SzamlazzInvocePlugin.UI;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Threading;
-    using System.Threading.Tasks;
-
-    using Microsoft.Extensions.DependencyInjection;
-    using Microsoft.Extensions.Hosting;
-
-    using Resto.Front.Api.Data.Orders;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Buttons;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceData;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceStatusBroadcasting;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.PaymentTypeManager;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Time;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.VatManager;
-    using Resto.Front.Api.SzamlazzInvocePlugin.UI;
-
     /// <summary>
     /// The composition root: the host that holds every service of the plugin. It is built and
     /// started when <see cref="Instance"/> is first touched, and stopped when that is disposed.

@@ -1,12 +1,12 @@
+using System.Reactive.Disposables;
+
+using Resto.Front.Api.Attributes;
+using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
+using Resto.Front.Api.SzamlazzInvocePlugin.Properties;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin
 {
-    using System.Reactive.Disposables;
-
-    using Resto.Front.Api.Attributes;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Properties;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
-
     /// <summary>
     /// The plugin class the POS creates. The start encrypts a plain AgentKey in the config files
     /// before the settings are read, then subscribes, which starts DIContainer; an invalid

@@ -1,7 +1,7 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
 {
-    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
-
     /// <summary>
     /// Issuing, reversing and retrying documents on the main terminal, behind the external
     /// operations of the same names.

@@ -1,7 +1,7 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
 {
-    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
-
     /// <summary>
     /// The external operations as any terminal calls them: each call goes to the main terminal and
     /// answers its envelope, with the result or the error. The member names are the operation

@@ -1,7 +1,7 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
 {
-    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
-
     /// <summary>
     /// The taxpayer lookup on the main terminal, behind the external operation of the same name.
     /// </summary>

@@ -1,9 +1,9 @@
+using System;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+using Resto.Front.Api.UI;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using System;
-    using ExternalOperations.DTO;
-    using Resto.Front.Api.UI;
-
     /// <summary>
     /// Opens the invoice details window of an order.
     /// </summary>

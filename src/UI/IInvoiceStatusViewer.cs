@@ -1,7 +1,7 @@
+using Resto.Front.Api.UI;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using Resto.Front.Api.UI;
-
     /// <summary>
     /// Opens the invoice status window.
     /// </summary>

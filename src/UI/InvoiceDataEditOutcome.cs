@@ -1,7 +1,7 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using ExternalOperations.DTO;
-
     /// <summary>
     /// What the cashier did in the invoice details window.
     /// </summary>

@@ -1,17 +1,17 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceData;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz;
+using Texts = Resto.Front.Api.SzamlazzInvocePlugin.Resources.Language;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using System.Collections.Generic;
-    using System.Linq;
-    using System.Windows;
-    using System.Windows.Controls;
-    using System.Windows.Media;
-    using ExternalOperations;
-    using ExternalOperations.DTO;
-    using Services.Invoice;
-    using Services.InvoiceData;
-    using Services.Szamlazz;
-    using Texts = Resources.Language;
-
     /// <summary>
     /// The invoice details of an order: who the invoice is made out to.
     ///

@@ -1,11 +1,11 @@
+using System;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
+using Resto.Front.Api.UI;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using System;
-    using ExternalOperations;
-    using ExternalOperations.DTO;
-    using Extensions;
-    using Resto.Front.Api.UI;
-
     /// <summary>
     /// Shows <see cref="InvoiceDataView"/> as a modal window.
     /// </summary>

@@ -1,8 +1,8 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using ExternalOperations.DTO;
-    using Services.Invoice;
-
     /// <summary>
     /// A row of the status window: a document and the texts of its columns.
     /// </summary>

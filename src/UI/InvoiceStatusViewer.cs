@@ -1,8 +1,8 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations;
+using Resto.Front.Api.UI;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using ExternalOperations;
-    using Resto.Front.Api.UI;
-
     /// <summary>
     /// Shows <see cref="InvoiceStatusView"/> as a modal window.
     /// </summary>

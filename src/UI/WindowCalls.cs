@@ -1,14 +1,14 @@
+using System;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using System;
-    using System.Runtime.ExceptionServices;
-    using System.Threading;
-    using System.Threading.Tasks;
-    using System.Windows;
-    using System.Windows.Threading;
-    using ExternalOperations.DTO;
-    using Extensions;
-
     /// <summary>
     /// How the windows call the operations: away from the window's thread, and with every failure
     /// logged instead of thrown into the window.

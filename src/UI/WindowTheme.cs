@@ -1,7 +1,7 @@
+using System.Windows.Media;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
 {
-    using System.Windows.Media;
-
     /// <summary>
     /// The colours the windows show the result of an operation in.
     /// </summary>

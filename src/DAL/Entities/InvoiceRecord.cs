@@ -1,12 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Entities
 {
-    using System;
-    using System.Collections.Generic;
-    using System.ComponentModel.DataAnnotations;
-    using System.ComponentModel.DataAnnotations.Schema;
-
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz;
-
     /// <summary>
     /// A document sent (or to be sent) to the Számlázz.hu Agent, with the last answer to it. The
     /// columns, lengths and indexes are the ones Migrations/InitialCreate creates; the decimals get

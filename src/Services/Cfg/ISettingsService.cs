@@ -1,7 +1,7 @@
+using System.Collections.Specialized;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg
 {
-    using System.Collections.Specialized;
-
     /// <summary>
     /// The plugin's settings as the services read them. The values are checked when the
     /// implementation is created.

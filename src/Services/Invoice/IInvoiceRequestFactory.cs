@@ -1,10 +1,10 @@
+using System;
+using Resto.Front.Api.Data.Device.Tasks;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
 {
-    using System;
-    using Resto.Front.Api.Data.Device.Tasks;
-    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
-
     /// <summary>
     /// Builds invoice requests from till cheques and decides which invoice kind a cheque becomes.
     /// </summary>

@@ -1,7 +1,7 @@
+using Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage.Model;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Pdf
 {
-    using Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage.Model;
-
     /// <summary>
     /// Keeps the PDF of an issued invoice.
     /// </summary>

@@ -1,11 +1,11 @@
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Xml;
+using System.Xml.Serialization;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System.IO;
-    using System.Reflection;
-    using System.Text;
-    using System.Xml;
-    using System.Xml.Serialization;
-
     /// <summary>
     /// XmlSerializer over UTF-8. The requests are written with the namespace of their XmlRoot as
     /// the default namespace, and without the xsi/xsd declarations the serializer adds by itself.

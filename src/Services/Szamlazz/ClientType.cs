@@ -1,7 +1,7 @@
+using System.Xml.Serialization;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System.Xml.Serialization;
-
     /// <summary>
     /// The buyer's kind of taxpayer, written to the Agent as its adoalany code. The values are
     /// the codes themselves, so 0 (the default) is none of them: a buyer whose type was never

@@ -1,7 +1,7 @@
+using System.Net;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System.Net;
-
     /// <summary>
     /// Classifies the Agent's error codes and the HTTP failures of its calls.
     /// </summary>

@@ -1,7 +1,7 @@
+using System.Net.Http;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System.Net.Http;
-
     /// <summary>
     /// Keeps the Agent's session cookies between calls; the HTTP handler keeps none.
     /// </summary>

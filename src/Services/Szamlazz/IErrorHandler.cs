@@ -1,7 +1,7 @@
+using System.Net;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System.Net;
-
     /// <summary>
     /// Tells what kind of failure an Agent error code or an HTTP failure is.
     /// </summary>

@@ -1,8 +1,8 @@
+using System;
+using System.Globalization;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz
 {
-    using System;
-    using System.Globalization;
-
     /// <summary>
     /// Derives the net and VAT amounts of an invoice line from its gross amount. The same gross,
     /// quantity and VAT code always give the same amounts, so what is stored, what is sent and

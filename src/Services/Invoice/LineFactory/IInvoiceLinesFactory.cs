@@ -1,9 +1,9 @@
+using System.Collections.Generic;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
 {
-    using System.Collections.Generic;
-    using Resto.Front.Api.Data.Orders;
-    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
-
     /// <summary>
     /// Builds the invoice lines of a whole order.
     /// </summary>

@@ -1,8 +1,8 @@
+using System.Collections.Generic;
+using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
 {
-    using System.Collections.Generic;
-    using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
-
     /// <summary>
     /// Turns one kind of order item into invoice lines.
     /// </summary>

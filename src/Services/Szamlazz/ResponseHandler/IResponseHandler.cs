@@ -1,10 +1,10 @@
+using System.Net.Http;
+
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.DTO;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
+
 namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.ResponseHandler
 {
-    using System.Net.Http;
-
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.DTO;
-    using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
-
     /// <summary>
     /// Reads the answers of the Agent: the headers, then the body of each kind of call.
     /// </summary>
