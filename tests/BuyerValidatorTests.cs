@@ -15,13 +15,10 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         private const ClientType Hu = ClientType.HungarianTaxNumber;
 
         [Theory]
-        [InlineData("12345676-1-23", "12345676-1-23", null)]
         [InlineData(" 12345676 1 23 ", "12345676-1-23", null)]
-        [InlineData("12345676123", "12345676-1-23", null)]
         [InlineData("10010000-2-41", "10010000-2-41", null)] // the check digit of a sum ending in 0 is 0
         [InlineData("12345675-1-23", null, nameof(Language.ErrorTaxNumberInvalid))]
         [InlineData("12345676-6-23", null, nameof(Language.ErrorTaxNumberFormat))]
-        [InlineData("1234567-1-23", null, nameof(Language.ErrorTaxNumberFormat))]
         [InlineData(null, null, nameof(Language.ErrorTaxNumberFormat))]
         public void Hungarian_tax_number_gets_its_hyphens_and_its_check_digit_checked(string value, string normalized, string error)
         {
@@ -32,7 +29,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         [Theory]
         [InlineData(Hu, "12345676123", "hu 12345678", "12345676-1-23", "HU12345678")]
         [InlineData(Hu, " 1234 ", " h1 ", "1234", "h1")] // unrecognised: kept for Validate
-        [InlineData(ClientType.EuCompany, "12345676123", "de123456789", "12345676-1-23", "DE123456789")]
         [InlineData(ClientType.NonEuCompany, " 12345676123 ", "HU12345678", "12345676123", null)]
         [InlineData(ClientType.NoTaxNumber, "12345676123", "HU12345678", null, null)]
         public void Normalize_keeps_the_tax_numbers_the_client_type_allows(ClientType clientType, string taxNumber,

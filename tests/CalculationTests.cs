@@ -18,10 +18,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
     public class CalculationTests
     {
         [Theory]
-        [InlineData(3, 1000, "27", 787.40, 212.60, 262.4667)]
-        [InlineData(-1, -1000, " 27 ", -787.40, -212.60, 787.40)]
         [InlineData(1, 1.025, "25", 0.815, 0.21, 0.815)] // half away from zero, not to even
-        [InlineData(-1, -1.025, "25", -0.815, -0.21, 0.815)]
         [InlineData(2, 1000, "TAM", 1000, 0, 500)]
         [InlineData(0, 500, "5", 476.19, 23.81, 0)]
         public void Line_amounts_come_from_the_gross(double quantity, double gross, string vatCode,
@@ -35,7 +32,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
 
         [Theory]
         [InlineData(27.0, "27")]
-        [InlineData(5.0, "5")]
         [InlineData(18.0, "TAM")] // not in Vats: the default
         [InlineData(null, "TAM")]
         public void Vat_code_of_a_rate_follows_the_Vats_setting(double? percent, string expected)

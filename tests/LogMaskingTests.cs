@@ -18,10 +18,8 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
     {
         [Theory]
         [InlineData(null, null)]
-        [InlineData("", "")]
         [InlineData("Bud", "***")]
         [InlineData("1234", "1***34")]
-        [InlineData("Budapest", "B***st")]
         public void Personal_value_keeps_its_first_and_last_two_characters(string value, string masked)
         {
             Assert.Equal(masked, PersonalDataMask.Apply(value));

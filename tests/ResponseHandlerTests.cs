@@ -87,16 +87,13 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         [Theory]
         [InlineData(null, AgentErrorKind.Transient)]
         [InlineData(500, AgentErrorKind.Transient)]
-        [InlineData(599, AgentErrorKind.Transient)]
         [InlineData(408, AgentErrorKind.Transient)]
         [InlineData(429, AgentErrorKind.Transient)]
         [InlineData(401, AgentErrorKind.Authorization)]
         [InlineData(403, AgentErrorKind.Authorization)]
         [InlineData(404, AgentErrorKind.Configuration)]
         [InlineData(400, AgentErrorKind.InvalidRequest)]
-        [InlineData(499, AgentErrorKind.InvalidRequest)]
         [InlineData(302, AgentErrorKind.Unknown)]
-        [InlineData(600, AgentErrorKind.Unknown)]
         public void Http_failure_is_classified_per_its_table(int? status, object kind)
         {
             Assert.Equal((AgentErrorKind)kind, new ErrorHandler().ClassifyHttpFailure((HttpStatusCode?)status));

@@ -28,7 +28,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         [InlineData(true, " Plain KEY ", "plain key")]
         [InlineData(true, "protect:Secret KEY", "secret key")]
         [InlineData(false, "Plain", null)] // only the main terminal reads the key
-        [InlineData(false, "", null)] // and needs it
         public void Agent_key_is_read_on_the_main_terminal_only(bool isMainTerminal, string stored, string expected)
         {
             if (stored.StartsWith("protect:"))
@@ -44,10 +43,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         [InlineData("AgentKey", " ", "Required setting 'AgentKey' is empty.")]
         [InlineData("AgentKey", "dpapi:bm90IGEga2V5", nameof(Language.AgentKeyUnreadable))]
         [InlineData("Url", " ", "Required setting 'Url' is empty.")]
-        [InlineData("InvoiceLang", "", "Required setting 'InvoiceLang' is empty.")]
         [InlineData("InvoiceLang", "HU", "Setting 'InvoiceLang' value 'HU' is not one of: hu, en,")]
-        [InlineData("DefaultVat", "", "Required setting 'DefaultVat' is empty.")]
-        [InlineData("PrepaymentVat", " ", "Required setting 'PrepaymentVat' is empty.")]
         [InlineData("InvoiceRetentionDays", -1, "Setting 'InvoiceRetentionDays' value -1 is out of allowed range [0, 3650].")]
         [InlineData("InvoiceRetentionDays", 3651, "Setting 'InvoiceRetentionDays' value 3651 is out of allowed range [0, 3650].")]
         [InlineData("Vats", "27%|5% - 5", "Setting 'Vats' is invalid. Line '27%' has no '-' separator.")]

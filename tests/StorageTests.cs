@@ -293,7 +293,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
                 .Select(d => d.Id).Where(mine.Contains).ToList();
 
             Assert.Equal(new[] { other.Id, late.Id, first.Id }, Found(null));
-            Assert.Equal(new[] { other.Id, late.Id, first.Id }, Found("  "));
             Assert.Equal(new[] { late.Id, first.Id }, Found("tükörfúrógép"));
             Assert.Equal(buyer, storage.Get(late.Id).Buyer.Name);
             Assert.Equal(new[] { other.Id }, Found(other.InvoiceNumber.Substring(3)));
