@@ -149,6 +149,19 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Tests
         }
 
         [Fact]
+        public void Full_return_of_a_prepayment_corrected_to_zero_issues_nothing()
+        {
+            var prepayment = Operations.CreateInvoice(Request(InvoiceKind.Prepayment, "ES", ("Előleg", 1m, 4000m)));
+            var correction = Request(InvoiceKind.Correction, "HS", ("Előleg", -1m, -4000m));
+            correction.CorrectedInvoiceId = prepayment.Document.Id;
+            Assert.True(Operations.CreateInvoice(correction).IsSuccess);
+
+            var rest = Operations.ReverseInvoice(new ReverseInvoiceRequest { OrderId = _orderId, Date = DateTime.Today });
+
+            Assert.True(rest.NothingToDo);
+        }
+
+        [Fact]
         public void Reversal_cancels_the_sale()
         {
             var sale = Operations.CreateInvoice(Sale(("Pizza", 2m, 2000m)));

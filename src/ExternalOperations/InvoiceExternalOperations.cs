@@ -343,6 +343,9 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
                 throw new InvoiceStorageException(
                     $"Invoice {invoice.Id} has a pending or failed correction: " +
                     "finish it in the status window before the full return");
+            // An invoice already corrected to zero has nothing left to cancel.
+            if (remainder.IsZero)
+                return new DocumentResponse { IsSuccess = true, NothingToDo = true };
 
             // A correction line needs a quantity, and zero-quantity lines are dropped below, so
             // such a gross amount could not be returned.
