@@ -116,10 +116,10 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
 
             // The exception is the only way this hook stops a payment; returning a result lets the
             // cheque go ahead.
-            var prepaymentBlock = _paymentBlock.Find(chequeTask);
-            if (prepaymentBlock != null)
+            var blockMessage = _paymentBlock.Find(chequeTask);
+            if (blockMessage != null)
             {
-                throw new PaymentActionFailedException(prepaymentBlock, true);
+                throw new PaymentActionFailedException(blockMessage, true);
             }
 
             return new BeforeDoChequeActionResult();

@@ -30,21 +30,21 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Extensions
                 // " - " is tried first so that hyphens inside names survive: "x-y - z" gives "x-y"
                 // and "z". Only without it does the first bare hyphen split, so "a-b" gives "a"
                 // and "b".
-                var separatorEntry = item.IndexOf(Separator);
-                var separatorEntryLength = Separator.Length;
-                if (separatorEntry < 0)
+                var separatorIndex = item.IndexOf(Separator);
+                var separatorLength = Separator.Length;
+                if (separatorIndex < 0)
                 {
-                    separatorEntry = item.IndexOf('-');
-                    separatorEntryLength = 1;
+                    separatorIndex = item.IndexOf('-');
+                    separatorLength = 1;
                 }
 
-                if (separatorEntry < 0)
+                if (separatorIndex < 0)
                 {
                     throw new PluginSettingsException($"Line '{item}' has no '{Separator.Trim()}' separator.");
                 }
 
-                var name = item.Substring(0, separatorEntry).Trim();
-                var value = item.Substring(separatorEntry + separatorEntryLength).Trim();
+                var name = item.Substring(0, separatorIndex).Trim();
+                var value = item.Substring(separatorIndex + separatorLength).Trim();
                 if (name.Length == 0 || value.Length == 0)
                 {
                     throw new PluginSettingsException($"Line '{item}' must look like '<name> - <value>'.");

@@ -260,10 +260,10 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
                 // The last line of the group absorbs the difference, so the group's gross becomes
                 // exactly minus the remaining gross. For example, remaining 2 pcs at 1000 and a
                 // single returning line of -2 pcs at -990 gives -990 - 1000 - (-990) = -1000.
-                var corrected_amount = line.GrossAmount - row.Gross - gross;
+                var correctedAmount = line.GrossAmount - row.Gross - gross;
                 PluginContext.Log.DebugInfo($"Line '{line.Name}' returns the rest of document " +
-                                            $"{corrected.Id}: gross {line.GrossAmount} → {corrected_amount}");
-                line.GrossAmount = corrected_amount;
+                                            $"{corrected.Id}: gross {line.GrossAmount} → {correctedAmount}");
+                line.GrossAmount = correctedAmount;
             }
         }
 

@@ -32,7 +32,7 @@ internal class InvoiceExternalOperationsSubscriptions : IInvoiceExternalOperatio
 
         PluginLog.DebugInfo(PluginContext.Log, "External operation request", request);
 
-        var resultStr = PluginContext.Operations.CallExternalOperation(
+        var reply = PluginContext.Operations.CallExternalOperation(
             21125801,
             "SzamlazzInvoicePlugin",
             operationName,
@@ -41,7 +41,7 @@ internal class InvoiceExternalOperationsSubscriptions : IInvoiceExternalOperatio
 
         // The reply bytes are parsed back into the same envelope type the caller expects. Request
         // and response types must therefore agree on both terminals.
-        var parsed = resultStr.FromBytes<CommonResponse<TResponse>>();
+        var parsed = reply.FromBytes<CommonResponse<TResponse>>();
 
         // The log call tolerates a null parse result, and that result is returned to the caller
         // unchanged.

@@ -323,7 +323,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             {
                 // Szamlazz.hu numbers the documents: a number that is already stored was issued
                 // before.
-                var duplicate = record.InvoiceNumber == null
+                var original = record.InvoiceNumber == null
                     ? null
                     : context.Invoices.FirstOrDefault(i =>
                         i.Id != record.Id && i.InvoiceNumber == record.InvoiceNumber && i.IsSuccess
@@ -331,8 +331,8 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
 
                 // A duplicate never marks its related document as corrected or cancelled. Only the
                 // first holder of a number does that.
-                if (duplicate != null)
-                    MarkDuplicate(context, record, duplicate);
+                if (original != null)
+                    MarkDuplicate(context, record, original);
                 else
                     MarkRelated(context, record);
             }
@@ -547,9 +547,9 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             record.DuplicateOfId = original.Id;
 
             // The prepayments deducted by the duplicate count as deducted by the original document.
-            var duplicates = context.Invoices.Where(i => i.FinalInvoiceId == record.Id).ToList();
-            foreach (var duplicate in duplicates)
-                duplicate.FinalInvoiceId = original.Id;
+            var prepayments = context.Invoices.Where(i => i.FinalInvoiceId == record.Id).ToList();
+            foreach (var prepayment in prepayments)
+                prepayment.FinalInvoiceId = original.Id;
         }
 
         private static void MarkRelated(PluginDbContext context, InvoiceRecord record)
