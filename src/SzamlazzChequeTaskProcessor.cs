@@ -6,6 +6,7 @@ using Microsoft.Extensions.Hosting;
 using Resto.Front.Api.Data.Device;
 using Resto.Front.Api.Data.Device.Tasks;
 using Resto.Front.Api.Data.Device.Results;
+using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
@@ -100,7 +101,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// </summary>
         private readonly PastOrders _pastOrders = new PastOrders();
 
-        public BeforeDoChequeActionResult BeforeDoChequeAction(ChequeTask chequeTask, ICashRegisterInfo device, CashRegisterChequeExtensions chequeExtensions, Front.Api.UI.IViewManager viewManager)
+        public BeforeDoChequeActionResult BeforeDoChequeAction(ChequeTask chequeTask, ICashRegisterInfo device, CashRegisterChequeExtensions chequeExtensions, IViewManager viewManager)
         {
             ChequeTaskLog.Before(chequeTask, chequeExtensions);
 
@@ -125,7 +126,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
             return new BeforeDoChequeActionResult();
         }
 
-        public void AfterDoChequeAction(ChequeTask chequeTask, PostResult result, ICashRegisterInfo device, IOperationService operationService, Front.Api.UI.IViewManager viewManager)
+        public void AfterDoChequeAction(ChequeTask chequeTask, PostResult result, ICashRegisterInfo device, IOperationService operationService, IViewManager viewManager)
         {
             // Nothing may escape this hook, so every failure ends in a log entry and a cashier
             // message.
@@ -156,7 +157,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
             }
         }
 
-        private void ProcessCheque(ChequeTask chequeTask, Guid? pastOrderId, PostResult result, Front.Api.UI.IViewManager viewManager)
+        private void ProcessCheque(ChequeTask chequeTask, Guid? pastOrderId, PostResult result, IViewManager viewManager)
         {
             // A null result counts as a failure. Cancellations never get an invoice.
             if (result?.Success != true || chequeTask.IsCancellation)
@@ -220,7 +221,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// Fixes the invoice of a refund: when the order of the check was itself returned, its invoice
         /// is corrected, otherwise the whole order was returned and its invoice is reversed.
         /// </summary>
-        private void ProcessRefund(ChequeTask chequeTask, Guid? pastOrderId, Front.Api.UI.IViewManager viewManager)
+        private void ProcessRefund(ChequeTask chequeTask, Guid? pastOrderId, IViewManager viewManager)
         {
             var orderId = PastOrders.OriginalOrderId(chequeTask, pastOrderId);
 
@@ -239,7 +240,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// <summary>
         /// The products of the cheque were returned: the invoice is corrected.
         /// </summary>
-        private void CorrectReturned(ChequeTask chequeTask, Guid orderId, Front.Api.UI.IViewManager viewManager)
+        private void CorrectReturned(ChequeTask chequeTask, Guid orderId, IViewManager viewManager)
         {
             PluginContext.Log.DebugInfo(
                 $"Order {chequeTask.OrderId}: product return of order {orderId}, correcting its invoice");
@@ -264,7 +265,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// <summary>
         /// The order of the cheque was returned entirely: its invoice is reversed.
         /// </summary>
-        private void ReverseReturned(ChequeTask chequeTask, Guid orderId, Front.Api.UI.IViewManager viewManager)
+        private void ReverseReturned(ChequeTask chequeTask, Guid orderId, IViewManager viewManager)
         {
             PluginContext.Log.DebugInfo(
                 $"Order {chequeTask.OrderId}: full return of order {orderId}, reversing its invoice");
@@ -287,7 +288,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
             Func<CommonResponse<DocumentResponse>> call,
             Guid orderId,
             string operation,
-            Front.Api.UI.IViewManager viewManager,
+            IViewManager viewManager,
             out CommonResponse<DocumentResponse> response)
         {
             try
@@ -308,7 +309,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
             Guid orderId,
             Return kind,
             CommonResponse<DocumentResponse> response,
-            Front.Api.UI.IViewManager viewManager)
+            IViewManager viewManager)
         {
             var document = Answered(orderId, kind.Operation, response, viewManager);
             if (document == null)
@@ -336,7 +337,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
             Guid orderId,
             InvoiceKind kind,
             CommonResponse<DocumentResponse> response,
-            Front.Api.UI.IViewManager viewManager)
+            IViewManager viewManager)
         {
             var document = Answered(orderId, CreateInvoiceCall, response, viewManager);
             if (document == null)
@@ -408,7 +409,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
             Guid orderId,
             string operation,
             CommonResponse<DocumentResponse> response,
-            Front.Api.UI.IViewManager viewManager)
+            IViewManager viewManager)
         {
             // An answer counts only when the call succeeded and carried a document.
             if (response?.IsSuccess == true && response.Response != null)
@@ -428,7 +429,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// The reason szamlazz.hu attached is carried into the cashier message instead of being written to
         /// the trace only.
         /// </summary>
-        private static void NotIssued(Guid orderId, string what, DocumentResponse document, Front.Api.UI.IViewManager viewManager)
+        private static void NotIssued(Guid orderId, string what, DocumentResponse document, IViewManager viewManager)
         {
             PluginContext.Log.DebugWarn($"Order {orderId}: {what}", document);
 
@@ -445,7 +446,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// <summary>
         /// The cashier is told about the invoice of this cheque, loudly or quietly.
         /// </summary>
-        private static void Show(Front.Api.UI.IViewManager viewManager, string message, bool asError = false)
+        private static void Show(IViewManager viewManager, string message, bool asError = false)
         {
             // Failures here are swallowed. Otherwise a failed popup inside AfterDoChequeAction
             // would fall into its catch and show a second, misleading message.
@@ -476,55 +477,55 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin
         /// <summary>
         /// The remaining hooks take no part in invoicing.
         /// </summary>
-        public void AfterDoFfd11CorrectionOnPaymentOrderAction(Ffd11CorrectionTask correctionTask, PostResult result, ICashRegisterInfo device, IOperationService operationService, Front.Api.UI.IViewManager viewManager)
+        public void AfterDoFfd11CorrectionOnPaymentOrderAction(Ffd11CorrectionTask correctionTask, PostResult result, ICashRegisterInfo device, IOperationService operationService, IViewManager viewManager)
         {
         }
 
-        public void AfterOpenSession(ICashRegisterInfo device, PostResult result, Front.Api.UI.IViewManager viewManager)
+        public void AfterOpenSession(ICashRegisterInfo device, PostResult result, IViewManager viewManager)
         {
         }
 
-        public void AfterPayIn(ICashRegisterInfo device, decimal sum, PostResult result, Front.Api.UI.IViewManager viewManager)
+        public void AfterPayIn(ICashRegisterInfo device, decimal sum, PostResult result, IViewManager viewManager)
         {
         }
 
-        public void AfterPayOut(ICashRegisterInfo device, decimal sum, PostResult result, Front.Api.UI.IViewManager viewManager)
+        public void AfterPayOut(ICashRegisterInfo device, decimal sum, PostResult result, IViewManager viewManager)
         {
         }
 
-        public void AfterXReport(ICashRegisterInfo device, PostResult result, Front.Api.UI.IViewManager viewManager)
+        public void AfterXReport(ICashRegisterInfo device, PostResult result, IViewManager viewManager)
         {
         }
 
-        public void AfterZReport(ICashRegisterInfo device, PostResult result, Front.Api.Data.Security.IUser authUser, Front.Api.UI.IViewManager viewManager)
+        public void AfterZReport(ICashRegisterInfo device, PostResult result, IUser authUser, IViewManager viewManager)
         {
         }
 
         /// <summary>
         /// The default result lets the correction go ahead unchanged.
         /// </summary>
-        public BeforeDoChequeActionResult BeforeDoFfd11CorrectionOnPaymentOrderAction(Ffd11CorrectionTask correctionTask, ICashRegisterInfo device, Front.Api.UI.IViewManager viewManager)
+        public BeforeDoChequeActionResult BeforeDoFfd11CorrectionOnPaymentOrderAction(Ffd11CorrectionTask correctionTask, ICashRegisterInfo device, IViewManager viewManager)
         {
             return new BeforeDoChequeActionResult();
         }
 
-        public void BeforeOpenSession(ICashRegisterInfo device, Front.Api.Data.Security.IUser authUser, Front.Api.UI.IViewManager viewManager)
+        public void BeforeOpenSession(ICashRegisterInfo device, IUser authUser, IViewManager viewManager)
         {
         }
 
-        public void BeforePayIn(ICashRegisterInfo device, decimal sumToPayIn, bool isCloseSession, Front.Api.Data.Security.IUser cashier, Front.Api.UI.IViewManager viewManager)
+        public void BeforePayIn(ICashRegisterInfo device, decimal sumToPayIn, bool isCloseSession, IUser cashier, IViewManager viewManager)
         {
         }
 
-        public void BeforePayOut(ICashRegisterInfo device, decimal availableSum, ref decimal sumToPayOut, bool isCloseSession, Front.Api.Data.Security.IUser cashier, Front.Api.UI.IViewManager viewManager)
+        public void BeforePayOut(ICashRegisterInfo device, decimal availableSum, ref decimal sumToPayOut, bool isCloseSession, IUser cashier, IViewManager viewManager)
         {
         }
 
-        public void BeforeXReport(ICashRegisterInfo device, Front.Api.Data.Security.IUser authUser, Front.Api.UI.IViewManager viewManager)
+        public void BeforeXReport(ICashRegisterInfo device, IUser authUser, IViewManager viewManager)
         {
         }
 
-        public void BeforeZReport(ICashRegisterInfo device, decimal cashRest, Front.Api.Data.Security.IUser authUser, Front.Api.UI.IViewManager viewManager)
+        public void BeforeZReport(ICashRegisterInfo device, decimal cashRest, IUser authUser, IViewManager viewManager)
         {
         }
     }

@@ -33,14 +33,14 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
         public DocumentResponse CreateInvoice(CreateInvoiceRequest request)
         {
             if (request == null)
-                throw new ArgumentNullException("request");
+                throw new ArgumentNullException(nameof(request));
             if (request.OrderId == Guid.Empty)
-                throw new ArgumentException("The order is not given", "request");
+                throw new ArgumentException("The order is not given", nameof(request));
             // A final invoice may come without lines; with prepayments it gets their deduction
             // lines.
             if ((request.Lines == null || request.Lines.Count == 0) &&
                 request.Kind != InvoiceKind.Final)
-                throw new ArgumentException("The invoice has no lines", "request");
+                throw new ArgumentException("The invoice has no lines", nameof(request));
 
             // A final request with no prepayment is stored as a Sale, so a repeated external id
             // may match either kind.
@@ -140,7 +140,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
                 document.Lines.AddRange(PrepaymentDeduction.Lines(prepayment));
 
             // A zero total is still issued; it is only logged.
-            if (document.Lines.Sum(l => l.GrossAmount) == decimal.Zero)
+            if (document.Lines.Sum(l => l.GrossAmount) == 0m)
                 PluginContext.Log.DebugWarn($"Order {orderId}: nothing was left to pay, " +
                     "the final invoice totals 0");
 
@@ -241,12 +241,12 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
             if (remainder.HasUnfinishedCorrections)
                 return;
 
-            foreach (var group in document.Lines.Where(l => l.Quantity != decimal.Zero)
-                                             .GroupBy(l => (RemainderCalculator.LineKey(l.Code, l.Name), l.VatCode)))
+            foreach (var group in document.Lines.Where(l => l.Quantity != 0m)
+                                             .GroupBy(l => (LineKey: RemainderCalculator.LineKey(l.Code, l.Name), l.VatCode)))
             {
                 var row = remainder.Lines.FirstOrDefault(r =>
-                    RemainderCalculator.LineKey(r.Code, r.Name) == group.Key.Item1 &&
-                    r.VatCode == group.Key.Item2);
+                    RemainderCalculator.LineKey(r.Code, r.Name) == group.Key.LineKey &&
+                    r.VatCode == group.Key.VatCode);
                 var quantity = group.Sum(l => l.Quantity);
                 var gross = group.Sum(l => l.GrossAmount);
 
@@ -271,9 +271,9 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
         public DocumentResponse ReverseInvoice(ReverseInvoiceRequest request)
         {
             if (request == null)
-                throw new ArgumentNullException("request");
+                throw new ArgumentNullException(nameof(request));
             if (request.OrderId == Guid.Empty)
-                throw new ArgumentException("The order is not given", "request");
+                throw new ArgumentException("The order is not given", nameof(request));
 
             // A reversal of a corrected invoice is stored as a Correction, so both kinds count as
             // the same request.
@@ -349,7 +349,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
 
             // A correction line needs a quantity, and zero-quantity lines are dropped below, so
             // such a gross amount could not be returned.
-            var lost = remainder.Lines.FirstOrDefault(l => l.Quantity == decimal.Zero && l.Gross != decimal.Zero);
+            var lost = remainder.Lines.FirstOrDefault(l => l.Quantity == 0m && l.Gross != 0m);
             if (lost != null)
                 throw new InvoiceStorageException(
                     $"Invoice {invoice.Id}: line '{lost.Name}' has no quantity left but " +
@@ -367,7 +367,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
                 RelatedInvoiceNumber = invoice.InvoiceNumber,
                 Buyer = invoice.Buyer,
                 Lines = remainder.Lines
-                    .Where(l => l.Quantity != decimal.Zero)
+                    .Where(l => l.Quantity != 0m)
                     .Select(l => new InvoiceLine
                     {
                         Name = l.Name,
@@ -386,7 +386,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
         public DocumentResponse RetryInvoice(RetryInvoiceRequest request)
         {
             if (request == null)
-                throw new ArgumentNullException("request");
+                throw new ArgumentNullException(nameof(request));
 
             var stored = _storage.Get(request.Id)
                          ?? throw new InvoiceStorageException($"Document {request.Id} is not stored");
@@ -482,7 +482,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
             var documents = _storage.GetByOrder(final.OrderId);
             // Deduction lines are the negative-quantity lines whose code is a prepayment invoice
             // number. Codes that match no stored prepayment are skipped.
-            foreach (var number in final.Lines.Where(l => l.Quantity < decimal.Zero)
+            foreach (var number in final.Lines.Where(l => l.Quantity < 0m)
                                               .Select(l => l.Code.TrimToNull()).Where(c => c != null).Distinct())
             {
                 var prepayment = documents.FirstOrDefault(d =>

@@ -36,7 +36,7 @@ internal class InvoiceExternalOperationsSubscriptions : IInvoiceExternalOperatio
             21125801,
             "SzamlazzInvoicePlugin",
             operationName,
-            (byte[])(BaseOperationData)request,
+            (byte[])request,
             _destinationTerminal);
 
         // The reply bytes are parsed back into the same envelope type the caller expects. Request

@@ -199,7 +199,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.Sending
 
         private DocumentLookup Query(
             StoredInvoice document,
-            Services.Szamlazz.DTO.DocumentQueryXml query,
+            DocumentQueryXml query,
             string by)
         {
             var response = Api.QueryDocument(query);

@@ -66,7 +66,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg
         /// <returns>true when at least one config file actually changed</returns>
         internal bool ProtectPlainKey()
         {
-            this._log.StartMethod(nameof(this.ProtectPlainKey));
+            this._log.StartMethod();
 
             var terminal = Read(this._terminalConfigPath);
             var plugin = Read(this._pluginConfigPath);
@@ -96,7 +96,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg
                 changed |= this.TryWrite(this._pluginConfigPath, AgentKeyProtector.Protect(plugin));
             }
 
-            this._log.FinishMethod(nameof(this.ProtectPlainKey));
+            this._log.FinishMethod();
             return changed;
         }
 

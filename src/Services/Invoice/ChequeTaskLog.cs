@@ -76,28 +76,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
                 return null;
             }
 
-            // Values are read into locals first, so all of the task's properties are read before
-            // the anonymous object is built.
-            var orderId = chequeTask.OrderId;
-            var orderNumber = chequeTask.OrderNumber;
-            var workplace = chequeTask.Id;
-            var operationTime = chequeTask.OperationTime;
-            var isRefund = chequeTask.IsRefund;
-            var isProductRefund = chequeTask.IsProductRefund;
-            var isCancellation = chequeTask.IsCancellation;
-            var isBuy = chequeTask.IsBuy;
-            var resultSum = chequeTask.ResultSum;
-            var prepaymentSum = chequeTask.PrepaymentSum;
-            var roundSum = chequeTask.RoundSum;
-            var cashPayment = chequeTask.CashPayment;
-            var creditSum = chequeTask.CreditSum;
-            var considerationSum = chequeTask.ConsiderationSum;
-            var discountSum = chequeTask.DiscountSum;
-            var increaseSum = chequeTask.IncreaseSum;
-            var prepayments = chequeTask.PrepaymentIds;
-            var cashPayments = Payments(chequeTask.CashPayments);
-            var cardPayments = Payments(chequeTask.CardPayments);
-
             // ToList takes a snapshot of the sales at call time, inside the try block. Null
             // entries stay as null items, so the logged count matches the source.
             var sales = chequeTask.Sales?
@@ -121,25 +99,25 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
 
             return new
             {
-                OrderId = orderId,
-                OrderNumber = orderNumber,
-                Id = workplace,
-                OperationTime = operationTime,
-                IsRefund = isRefund,
-                IsProductRefund = isProductRefund,
-                IsCancellation = isCancellation,
-                IsBuy = isBuy,
-                ResultSum = resultSum,
-                PrepaymentSum = prepaymentSum,
-                RoundSum = roundSum,
-                CashPayment = cashPayment,
-                CreditSum = creditSum,
-                ConsiderationSum = considerationSum,
-                DiscountSum = discountSum,
-                IncreaseSum = increaseSum,
-                PrepaymentIds = prepayments,
-                CashPayments = cashPayments,
-                CardPayments = cardPayments,
+                chequeTask.OrderId,
+                chequeTask.OrderNumber,
+                chequeTask.Id,
+                chequeTask.OperationTime,
+                chequeTask.IsRefund,
+                chequeTask.IsProductRefund,
+                chequeTask.IsCancellation,
+                chequeTask.IsBuy,
+                chequeTask.ResultSum,
+                chequeTask.PrepaymentSum,
+                chequeTask.RoundSum,
+                chequeTask.CashPayment,
+                chequeTask.CreditSum,
+                chequeTask.ConsiderationSum,
+                chequeTask.DiscountSum,
+                chequeTask.IncreaseSum,
+                chequeTask.PrepaymentIds,
+                CashPayments = Payments(chequeTask.CashPayments),
+                CardPayments = Payments(chequeTask.CardPayments),
                 Sales = sales
             };
         }
@@ -155,7 +133,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
 
             // Null payments stay as null entries rather than being dropped, so the list length
             // equals the source length.
-            var result = payments
+            return payments
                 .Select(p => p is null
                     ? null
                     : new
@@ -164,7 +142,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
                         p.Sum
                     })
                 .ToList();
-            return result;
         }
     }
 }

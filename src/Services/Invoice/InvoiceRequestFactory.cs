@@ -419,7 +419,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
             // limit.
             var externalId = $"{orderId:N}-{strKind}";
             if (externalId.Length > 50)
-                throw new InvalidOperationException($"External id {externalId} is longer than {50}");
+                throw new InvalidOperationException($"External id {externalId} is longer than 50");
 
             return externalId;
         }

@@ -88,7 +88,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceData
             // For 1234567x the sum is 9*1+7*2+3*3+1*4+9*5+7*6+3*7 = 144. That gives (10 - 4) mod
             // 10 = 6, so only 12345676 passes. The outer mod turns a sum ending in 0 into 0 rather
             // than 10.
-            var digits = match.Groups[1].Value.Select(c => (int) (c - '0')).ToArray();
+            var digits = match.Groups[1].Value.Select(c => c - '0').ToArray();
             var weights = new[] {9, 7, 3, 1, 9, 7, 3};
             var sum = weights.Select((weight, i) => weight * digits[i]).Sum();
             var expected = (10 - sum % 10) % 10;

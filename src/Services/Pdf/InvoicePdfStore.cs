@@ -98,7 +98,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Pdf
             // a long pdf folder would otherwise surface as a database error instead of a readable message
             if (path.Length > 260)
             {
-                throw new PathTooLongException($"'{path}' is longer than the {260} characters the PdfPath column holds: shorten the PdfFolder setting");
+                throw new PathTooLongException($"'{path}' is longer than the 260 characters the PdfPath column holds: shorten the PdfFolder setting");
             }
 
             // CreateDirectory does nothing if the folder exists and creates any missing parent

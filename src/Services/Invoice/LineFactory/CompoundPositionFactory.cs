@@ -54,7 +54,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
         private InvoiceLineData GetPositionLine(IOrderCompoundItemComponent item)
         {
             // Each component line carries its own ResultSum and its own VAT code.
-            var result = new InvoiceLineData
+            return new InvoiceLineData
             {
                 Name = item.Product?.Name,
                 Code = item.Product?.Number.TrimToNull(),
@@ -62,7 +62,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
                 GrossAmount = item.ResultSum,
                 VatCode = _vatManager.GetVatCode(item.Product, item.TaxPercent)
             };
-            return result;
         }
     }
 }

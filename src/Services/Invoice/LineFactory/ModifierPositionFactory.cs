@@ -25,7 +25,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
         {
             // Quantity is the modifier's own Amount. Component lines take the compound's amount
             // instead.
-            var result = new InvoiceLineData
+            return new InvoiceLineData
             {
                 Name = item.Product?.Name,
                 Code = item.Product?.Number.TrimToNull(),
@@ -34,7 +34,6 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
                 GrossAmount = item.ResultSum,
                 VatCode = _vatManager.GetVatCode(item.Product, item.TaxPercent)
             };
-            return result;
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
         /// A service always yields exactly one line, because a service has no modifiers.
         /// </summary>
         public IEnumerable<InvoiceLineData> FromOrderItem(IOrderServiceItem orderService) =>
-            new List<InvoiceLineData> {GetPositionLine(orderService)}.AsEnumerable();
+            new List<InvoiceLineData> {GetPositionLine(orderService)};
 
         /// <summary>
         /// Quantity is derived from the sum and the price, e.g. 3000 over a price of 1000 gives 3.
@@ -33,7 +33,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory
             {
                 Name = item.Service?.Name,
                 Code = item.Service?.Number.TrimToNull(),
-                Quantity = item.Price == decimal.Zero ? decimal.One : item.ResultSum / item.Price,
+                Quantity = item.Price == 0m ? 1m : item.ResultSum / item.Price,
                 Unit = item.Service?.MeasuringUnit?.Name.TrimToNull(),
                 GrossAmount = item.ResultSum,
                 VatCode = _vatManager.GetVatCode(item.Service, item.TaxPercent)

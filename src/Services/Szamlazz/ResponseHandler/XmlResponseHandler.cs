@@ -44,7 +44,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.ResponseHandler
             // Only the first value of a repeated header is used.
             string Get(string name)
                 => response.Headers.TryGetValues(name, out var values)
-                    ? (values.FirstOrDefault()).TrimToNull()
+                    ? values.FirstOrDefault().TrimToNull()
                     : null;
 
             // Text headers are URL-decoded, so "a+b%2Fc" becomes "a b/c".
