@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Resto.Front.Api.SzamlazzInvocePlugin.DAL.Entities;
+using Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage;
 using Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage.Model;
 using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
 using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
@@ -140,8 +141,8 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
             summary.HasPdf = document.PdfPath != null;
             // ProForma deletions are never offered for retry, even when the stored flag allows it.
             summary.CanRetry = document.CanRetry && document.Kind != DocumentKind.ProFormaDelete;
-            // Callers always get a fixed limit of 5, whatever the stored document holds.
-            summary.MaxAttempts = 5;
+            // Callers always get the storage's fixed limit, whatever the stored document holds.
+            summary.MaxAttempts = InvoiceStorage.MaxAttempts;
             return summary;
         }
     }

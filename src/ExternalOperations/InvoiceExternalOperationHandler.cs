@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
 using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
 
 namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
 {
@@ -63,7 +64,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
             // Callers address operations by this plugin name plus operationName; renaming either
             // breaks existing callers.
             return PluginContext.Operations.RegisterExternalOperation(
-                "SzamlazzInvoicePlugin",
+                SettingsService.PluginName,
                 operationName,
                 p => Execute(p, callback));
         }

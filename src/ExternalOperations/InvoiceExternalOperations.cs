@@ -405,7 +405,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
                 // CanRetry limits the number of attempts; past it the document is not sent.
                 if (!document.CanRetry)
                     throw new InvoiceStorageException(
-                        $"Document {document.Id} has used all {5} attempts");
+                        $"Document {document.Id} has used all {InvoiceStorage.MaxAttempts} attempts");
                 // The checks run before the lookup and the send, so a document whose related
                 // records changed since it was stored is never sent.
                 CheckStillSendable(document);

@@ -3,6 +3,7 @@ using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.SzamlazzInvocePlugin.Resources;
 using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
 using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg;
 
 namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations;
 
@@ -34,7 +35,7 @@ internal class InvoiceExternalOperationsSubscriptions : IInvoiceExternalOperatio
 
         var reply = PluginContext.Operations.CallExternalOperation(
             21125801,
-            "SzamlazzInvoicePlugin",
+            SettingsService.PluginName,
             operationName,
             (byte[])request,
             _destinationTerminal);

@@ -343,7 +343,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.UI
         {
             if (buyer == null)
             {
-                return "—";
+                return StatusMessages.Empty;
             }
 
             // Address parts share one line, separated by spaces, with blank parts skipped. Whole

@@ -9,6 +9,7 @@ using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.DTO;
 using Resto.Front.Api.SzamlazzInvocePlugin.Extensions;
 using Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice.LineFactory;
+using Resto.Front.Api.SzamlazzInvocePlugin.Services.InvoiceData;
 using Resto.Front.Api.SzamlazzInvocePlugin.Services.PaymentTypeManager;
 using Resto.Front.Api.SzamlazzInvocePlugin.Services.Szamlazz.Model;
 using Resto.Front.Api.SzamlazzInvocePlugin.Services.Time;
@@ -340,7 +341,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
         {
             // This sets the country on the caller's own buyer object, not on a copy.
             if (buyer.Country.TrimToNull() == null)
-                buyer.Country = "HU"; //Kotelező mező, magyar szabályozás
+                buyer.Country = BuyerValidator.DefaultCountry; //Kotelező mező, magyar szabályozás
 
             return buyer;
         }

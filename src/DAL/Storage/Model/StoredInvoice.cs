@@ -114,7 +114,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage.Model
         public bool IsActive => IsIssued || Status == DocumentStatus.Pending;
 
         /// <summary>Újra próbálható-e a kiállítás.</summary>
-        public bool CanRetry => (Status == DocumentStatus.Pending || Status == DocumentStatus.Error) && Attempts < 5;
+        public bool CanRetry => (Status == DocumentStatus.Pending || Status == DocumentStatus.Error) && Attempts < InvoiceStorage.MaxAttempts;
 
         /// <summary>
         /// Vissza lehet-e vonni a bizonylatot.
