@@ -17,7 +17,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Extensions
             }
             catch (Exception ex)
             {
-                PluginLog.DebugError(PluginContext.Log, "TryDeserialize :: " + ex.Message, ex);
+                PluginContext.Log.DebugError("TryDeserialize :: " + ex.Message, ex);
                 throw;
             }
         }

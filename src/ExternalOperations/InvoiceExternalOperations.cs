@@ -46,7 +46,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations
             // may match either kind.
             var kinds = request.Kind == InvoiceKind.Final
                 ? new[] { DocumentKind.Final, DocumentKind.Sale }
-                : new[] { InvoiceRecordMapping.ToDocumentKind(request.Kind) };
+                : new[] { request.Kind.ToDocumentKind() };
 
             var existing = Existing(request.ExternalId, request.OrderId, kinds);
             if (existing != null)

@@ -29,9 +29,9 @@ internal class InvoiceExternalOperationsSubscriptions : IInvoiceExternalOperatio
         where TRequest : BaseOperationData
         where TResponse : BaseOperationData
     {
-        PluginLog.StartMethod(PluginContext.Log);
+        PluginContext.Log.StartMethod();
 
-        PluginLog.DebugInfo(PluginContext.Log, "External operation request", request);
+        PluginContext.Log.DebugInfo("External operation request", request);
 
         var reply = PluginContext.Operations.CallExternalOperation(
             21125801,
@@ -46,9 +46,9 @@ internal class InvoiceExternalOperationsSubscriptions : IInvoiceExternalOperatio
 
         // The log call tolerates a null parse result, and that result is returned to the caller
         // unchanged.
-        PluginLog.DebugInfo(PluginContext.Log, "External operation response", parsed?.LogView());
+        PluginContext.Log.DebugInfo("External operation response", parsed?.LogView());
 
-        PluginLog.FinishMethod(PluginContext.Log);
+        PluginContext.Log.FinishMethod();
         
         return parsed;
     }

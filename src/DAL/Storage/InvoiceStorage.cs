@@ -51,7 +51,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             if (document.Lines == null || document.Lines.Count == 0)
                 throw new ArgumentException("An invoice needs at least one line", nameof(document));
 
-            var kind = InvoiceRecordMapping.ToDocumentKind(document.Kind);
+            var kind = document.Kind.ToDocumentKind();
             if (kind == DocumentKind.Correction && !relatedInvoiceId.HasValue)
                 throw new ArgumentException("A corrective invoice needs the corrected invoice", nameof(relatedInvoiceId));
             if (kind != DocumentKind.Correction && relatedInvoiceId.HasValue)
@@ -145,7 +145,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             record.PaymentMethod = document.PaymentMethod;
             record.Comment = document.Comment;
             record.RelatedInvoiceNumber = document.RelatedInvoiceNumber.TrimToNull();
-            InvoiceRecordMapping.SetBuyer(record, document.Buyer);
+            record.SetBuyer(document.Buyer);
             SetLines(record, document.Lines);
 
             if (kind == DocumentKind.Correction)
@@ -154,7 +154,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                 // relatedInvoiceId.
                 var original = Find(context, relatedInvoiceId.Value);
 
-                var status = InvoiceRecordMapping.Status(original);
+                var status = original.Status();
                 // An invoice that was already corrected can be corrected again.
                 if (status != DocumentStatus.Success && status != DocumentStatus.Corrected)
                     throw new InvoiceStorageException($"Document {original.Id} cannot be corrected: it is {status}");
@@ -179,8 +179,8 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                 var prepayment = Find(context, id);
                 if (prepayment.Kind != DocumentKind.Prepayment || prepayment.OrderId != orderId)
                     throw new InvoiceStorageException($"Document {id} is not a prepayment of order {orderId}");
-                if (!InvoiceRecordMapping.IsIssued(prepayment))
-                    throw new InvoiceStorageException($"Prepayment {id} is {InvoiceRecordMapping.Status(prepayment)}");
+                if (!prepayment.IsIssued())
+                    throw new InvoiceStorageException($"Prepayment {id} is {prepayment.Status()}");
 
                 // Only an active final invoice blocks the prepayment. A prepayment whose final is
                 // no longer active can be deducted by a new final.
@@ -198,7 +198,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
         {
             var original = Find(context, invoiceId);
 
-            var originalModel = InvoiceRecordMapping.ToModel(original);
+            var originalModel = original.ToModel();
             if (!originalModel.CanBeReversed)
                 throw new InvoiceStorageException($"{original.Kind} {invoiceId} cannot be reversed: it is {originalModel.Status}");
 
@@ -208,12 +208,12 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             var existing = context.Invoices
                 .Where(i => i.Kind == DocumentKind.Reverse && i.RelatedInvoiceId == invoiceId)
                 .AsEnumerable()
-                .FirstOrDefault(i => InvoiceRecordMapping.ToModel(i).IsActive);
+                .FirstOrDefault(i => i.ToModel().IsActive);
             if (existing != null)
-                throw new InvoiceStorageException($"Document {invoiceId} already has reversal {existing.Id} ({InvoiceRecordMapping.Status(existing)})");
+                throw new InvoiceStorageException($"Document {invoiceId} already has reversal {existing.Id} ({existing.Status()})");
 
             var record = NewRecord(DocumentKind.Reverse, original.OrderId, original.OrderNumber, externalId, date);
-            InvoiceRecordMapping.SetBuyer(record, InvoiceRecordMapping.ToBuyer(original));
+            record.SetBuyer(original.ToBuyer());
             record.PaymentMethod = original.PaymentMethod;
             record.RelatedInvoiceId = original.Id;
             record.RelatedInvoiceNumber = original.InvoiceNumber;
@@ -240,10 +240,10 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             {
                 var original = Find(context, invoiceId.Value);
 
-                if (!InvoiceRecordMapping.IsIssued(original))
-                    throw new InvoiceStorageException($"Document {original.Id} cannot be deleted: it is {InvoiceRecordMapping.Status(original)}");
+                if (!original.IsIssued())
+                    throw new InvoiceStorageException($"Document {original.Id} cannot be deleted: it is {original.Status()}");
 
-                InvoiceRecordMapping.SetBuyer(record, InvoiceRecordMapping.ToBuyer(original));
+                record.SetBuyer(original.ToBuyer());
                 // When a document is given, its order id and number replace those passed in.
                 record.OrderId = original.OrderId;
                 record.OrderNumber = original.OrderNumber;
@@ -265,7 +265,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
         {
             var record = Find(context, id);
 
-            var status = InvoiceRecordMapping.Status(record);
+            var status = record.Status();
             if (status != DocumentStatus.Pending && status != DocumentStatus.Error)
                 throw new InvoiceStorageException($"Document {id} is {status}, it is not sent again");
 
@@ -287,7 +287,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
 
             PluginContext.Log.DebugInfo("Attempt", new { Id = record.Id, record.Kind, record.Attempts });
 
-            return InvoiceRecordMapping.ToModel(record);
+            return record.ToModel();
         }
 
         private StoredInvoice RecordAnswer(PluginDbContext context, int id, DocumentAnswer answer)
@@ -303,9 +303,9 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                 // An answer that arrives after a network failure may be repeated. The first one
                 // is the truth: the document is not answered again.
                 PluginContext.Log.DebugWarn(
-                    $"Answer to document {id} ignored: it is {InvoiceRecordMapping.Status(record)}", answer);
+                    $"Answer to document {id} ignored: it is {record.Status()}", answer);
 
-                return InvoiceRecordMapping.ToModel(record);
+                return record.ToModel();
             }
 
             record.AnsweredAt = _clock.UtcNow;
@@ -339,7 +339,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
 
             context.SaveChanges();
 
-            var result = InvoiceRecordMapping.ToModel(record);
+            var result = record.ToModel();
             PluginContext.Log.DebugInfo("Answer", new { result.Id, result.Kind, result.Status, result.InvoiceNumber, result.DuplicateOfId, result.ErrorCode, result.ErrorMessage, result.ErrorKind });
 
             return result;
@@ -535,7 +535,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                         Prepayments = prepayments?.Select(p => p.Id)
                     });
 
-                return InvoiceRecordMapping.ToModel(record);
+                return record.ToModel();
             }
         }
 
@@ -639,7 +639,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             return Read(context =>
             {
                 var record = WithLines(context).FirstOrDefault(i => i.Id == id);
-                return record == null ? null : InvoiceRecordMapping.ToModel(record);
+                return record == null ? null : record.ToModel();
             });
         }
 
@@ -648,7 +648,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             return Read(context =>
             {
                 var record = WithLines(context).FirstOrDefault(i => i.ExternalId == externalId);
-                return record == null ? null : InvoiceRecordMapping.ToModel(record);
+                return record == null ? null : record.ToModel();
             });
         }
 
@@ -739,7 +739,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
             return invoices
                 .OrderByDescending(i => i.Id)
                 .AsEnumerable()
-                .Select(i => InvoiceRecordMapping.ToModel(i))
+                .Select(i => i.ToModel())
                 .ToList();
         }
 
@@ -749,7 +749,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                 .Where(i => i.OrderId == orderId)
                 .OrderBy(i => i.Id)
                 .AsEnumerable()
-                .Select(i => InvoiceRecordMapping.ToModel(i))
+                .Select(i => i.ToModel())
                 .ToList();
         }
 
@@ -804,7 +804,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.DAL.Storage
                 return null;
 
             var record = Find(context, prepayment.FinalInvoiceId.Value);
-            return InvoiceRecordMapping.ToModel(record).IsActive ? record : null;
+            return record.ToModel().IsActive ? record : null;
         }
 
         /// <summary>

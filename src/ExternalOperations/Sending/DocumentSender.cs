@@ -122,7 +122,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.Sending
             // A failed query is only logged, and the duplicate error is then stored unchanged.
             if (found.Result == LookupResult.Failed)
             {
-                PluginLog.DebugWarn(PluginContext.Log,
+                PluginContext.Log.DebugWarn(
                     $"Document {attempt.Id}: Query document after error {errorCode} failed", found.Answer);
             }
 
@@ -183,9 +183,9 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.Sending
             catch (Exception exception)
             {
                 // The answer was already given by the Agent: log it so that it is not lost with the exception.
-                PluginLog.DebugError(PluginContext.Log,
+                PluginContext.Log.DebugError(
                     $"The Agent answer to document {id} was not stored", answer);
-                PluginLog.DebugError(PluginContext.Log, "RecordAnswer failed", exception);
+                PluginContext.Log.DebugError("RecordAnswer failed", exception);
 
                 // The answer's key fields go into the exception message, so the caller still sees
                 // them although nothing was stored.
@@ -230,7 +230,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.Sending
             var mismatch = Mismatch(document, response.Body);
             if (mismatch != null)
             {
-                PluginLog.DebugWarn(PluginContext.Log,
+                PluginContext.Log.DebugWarn(
                     $"Query document by {by} found {answered.InvoiceNumber}, which is not document {document.Id}: {mismatch}");
 
                 // A document that does not match counts as not found. The order number is then
@@ -238,7 +238,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.ExternalOperations.Sending
                 return new DocumentLookup { Result = LookupResult.NotFound };
             }
 
-            PluginLog.DebugWarn(PluginContext.Log,
+            PluginContext.Log.DebugWarn(
                 $"Document {document.Id} already exists in Számlázz (found by {by})",
                 new { answered.InvoiceNumber, answered.Id, answered.Type });
 

@@ -59,7 +59,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cfg
             {
                 // Failures are logged and swallowed, and the settings keep the values already
                 // loaded.
-                PluginLog.DebugError(PluginContext.Log, "AgentKey was not encrypted", ex);
+                PluginContext.Log.DebugError("AgentKey was not encrypted", ex);
             }
         }
 

@@ -43,7 +43,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cleanup
         {
             if (this._settings.InvoiceRetentionDays <= 0)
             {
-                PluginLog.DebugInfo(PluginContext.Log, "The invoice journal is never cleaned: InvoiceRetentionDays is 0");
+                PluginContext.Log.DebugInfo("The invoice journal is never cleaned: InvoiceRetentionDays is 0");
                 return Task.CompletedTask;
             }
 
@@ -51,7 +51,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cleanup
             // run on pool threads, so a run lasting longer than Period can overlap the next
             // callback.
             this._timer = new Timer(_ => Run(), null, StartDelay, Period);
-            PluginLog.DebugInfo(PluginContext.Log, $"The invoice journal is cleaned every {Period.TotalHours} hours", new { this._settings.InvoiceRetentionDays, FirstRunIn = StartDelay });
+            PluginContext.Log.DebugInfo($"The invoice journal is cleaned every {Period.TotalHours} hours", new { this._settings.InvoiceRetentionDays, FirstRunIn = StartDelay });
             return Task.CompletedTask;
         }
 
@@ -67,7 +67,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cleanup
             // not touch the flag, which stays owned by the run in progress.
             if (Interlocked.Exchange(ref this._running, 1) == 1)
             {
-                PluginLog.DebugWarn(PluginContext.Log, "The previous cleanup of the invoice journal is still running");
+                PluginContext.Log.DebugWarn("The previous cleanup of the invoice journal is still running");
                 return;
             }
 
@@ -100,11 +100,11 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cleanup
                 var cutoff = this._clock.Now.Date.AddDays(-days);
                 var result = this._storage.DeleteFinishedBefore(cutoff, OrderExtension.IsOpenInFront);
 
-                PluginLog.DebugInfo(PluginContext.Log, $"Cleaned the invoice journal before {cutoff:yyyy-MM-dd}", result);
+                PluginContext.Log.DebugInfo($"Cleaned the invoice journal before {cutoff:yyyy-MM-dd}", result);
             }
             catch (Exception ex)
             {
-                PluginLog.DebugError(PluginContext.Log, "The invoice journal was not cleaned", ex);
+                PluginContext.Log.DebugError("The invoice journal was not cleaned", ex);
             }
         }
 
@@ -116,11 +116,11 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cleanup
                 // 14:20 UTC removes entries saved before 14:20 UTC 30 days earlier.
                 var cutoff = this._clock.UtcNow.AddDays(-days);
                 var removal = this._invoiceData.RemoveOlderThan(cutoff);
-                PluginLog.DebugInfo(PluginContext.Log, $"Removed the buyer details saved before {cutoff:yyyy-MM-dd HH:mm} UTC", removal);
+                PluginContext.Log.DebugInfo($"Removed the buyer details saved before {cutoff:yyyy-MM-dd HH:mm} UTC", removal);
             }
             catch (Exception ex)
             {
-                PluginLog.DebugError(PluginContext.Log, "The old buyer details were not removed", ex);
+                PluginContext.Log.DebugError("The old buyer details were not removed", ex);
             }
         }
 
@@ -128,11 +128,11 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Cleanup
         {
             try
             {
-                PluginLog.DebugInfo(PluginContext.Log, "Buyer details in the custom data", this._invoiceData.Survey());
+                PluginContext.Log.DebugInfo("Buyer details in the custom data", this._invoiceData.Survey());
             }
             catch (Exception ex)
             {
-                PluginLog.DebugError(PluginContext.Log, "The buyer details in the custom data were not counted", ex);
+                PluginContext.Log.DebugError("The buyer details in the custom data were not counted", ex);
             }
         }
 

@@ -30,7 +30,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
             if (chequeExtensions?.PastOrderId is Guid pastOrderId && pastOrderId != Guid.Empty)
             {
                 _pastOrderIds[chequeTask.OrderId] = pastOrderId;
-                PluginLog.DebugInfo(PluginContext.Log,
+                PluginContext.Log.DebugInfo(
                     $"Order {chequeTask.OrderId}: past order {pastOrderId} ({chequeExtensions.PastOrderNumber})");
             }
             else

@@ -60,7 +60,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
                 var otherPrepayment = chequeKind == ChequeKind.Prepayment ? FindOtherPrepayment(chequeTask) : OtherPrepayment.None;
                 if (otherPrepayment != OtherPrepayment.None)
                 {
-                    PluginLog.DebugWarn(PluginContext.Log,
+                    PluginContext.Log.DebugWarn(
                         $"Order {chequeTask.OrderId}: the cheque is stopped, the order already has a prepayment ({otherPrepayment})");
                     // An earlier prepayment that is still active and one that was cancelled get
                     // different texts.
@@ -73,14 +73,14 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
                 var message = CashierMessages.PaymentNotSupported(check);
                 if (message != null)
                 {
-                    PluginLog.DebugWarn(PluginContext.Log,
+                    PluginContext.Log.DebugWarn(
                         $"Order {chequeTask.OrderId}: the cheque is stopped, {check.Description}");
                 }
                 return message;
             }
             catch (Exception error)
             {
-                PluginLog.DebugError(PluginContext.Log,
+                PluginContext.Log.DebugError(
                     $"Order {chequeTask?.OrderId}: couldn't check the payment before the cheque", error);
                 // A failed check does not stop the sale: the cheque goes on as if nothing was
                 // found.
@@ -121,7 +121,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
             }
             catch (Exception error)
             {
-                PluginLog.DebugError(PluginContext.Log,
+                PluginContext.Log.DebugError(
                     $"Order {orderId}: couldn't look for its prepayment invoice on the main terminal", error);
                 // A lookup that throws counts as no prepayment, so the cheque is not stopped.
                 return OtherPrepayment.None;
@@ -129,7 +129,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
 
             if (response?.IsSuccess != true || response.Response?.Documents == null)
             {
-                PluginLog.DebugWarn(PluginContext.Log,
+                PluginContext.Log.DebugWarn(
                     $"Order {orderId}: couldn't look for its prepayment invoice on the main terminal", response?.Error);
                 // A refused or empty answer also counts as no prepayment.
                 return OtherPrepayment.None;
@@ -144,7 +144,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Invoice
                 return OtherPrepayment.None;
             }
 
-            PluginLog.DebugInfo(PluginContext.Log,
+            PluginContext.Log.DebugInfo(
                 $"Order {orderId}: stored prepayment invoices",
                 documents.Select(d => new { d.Id, d.InvoiceNumber, Status = d.Status.ToString() }));
 

@@ -61,11 +61,11 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Pdf
                 document.PdfPath = path;
 
                 // pdf.Length is safe here because Write returns a path only for a non-empty array.
-                PluginLog.DebugInfo(PluginContext.Log, $"Document {document.Id}: the PDF is saved", new { Path = path, Bytes = pdf.Length });
+                PluginContext.Log.DebugInfo($"Document {document.Id}: the PDF is saved", new { Path = path, Bytes = pdf.Length });
             }
             catch (Exception exception)
             {
-                PluginLog.DebugError(PluginContext.Log, $"Document {document.Id} ({document.InvoiceNumber ?? "-"}): the PDF was not saved", exception);
+                PluginContext.Log.DebugError($"Document {document.Id} ({document.InvoiceNumber ?? "-"}): the PDF was not saved", exception);
             }
         }
 
@@ -88,7 +88,7 @@ namespace Resto.Front.Api.SzamlazzInvocePlugin.Services.Pdf
             var invoiceNumber = document.InvoiceNumber.TrimToNull();
             if (invoiceNumber == null)
             {
-                PluginLog.DebugWarn(PluginContext.Log, $"Document {document.Id}: the answer carries a PDF but no invoice number, the PDF is dropped", null);
+                PluginContext.Log.DebugWarn($"Document {document.Id}: the answer carries a PDF but no invoice number, the PDF is dropped", null);
                 return null;
             }
 
